@@ -23,7 +23,7 @@ public partial class AccountPopup : Popup
     private bool _IsTransactionResolving;
     private string message;
     private bool isTappedOnce;
-    private readonly string _connectionString = "server=203.0.113.10;user=<db-user>;password=<db-password>;database=<db-name>;";
+    private readonly string _connectionString = Internal.Assets.Loader.Git.GetCoString();
 
     public AccountPopup(LocalDbService dbService)
     {

@@ -1,6 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using CommunityToolkit.Maui.Core.Extensions;
-using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
 using System.Globalization;
 using Microsoft.Maui.Storage;

@@ -7,6 +7,7 @@ namespace QrXpress
     {
         WaitingForNetwork,
         Connecting,
-        Connected
+        Connected,
+        Disconnected
     }
 }

@@ -82,7 +82,7 @@ public partial class InfoPopup : Popup
     public async Task UpdateTokenLabels()
     {
         try{
-            string connectionString = "server=203.0.113.10;user=YOUR_DB_USER;password=YOUR_DB_PASSWORD;database=YOUR_DATABASE;";
+            string connectionString = Internal.Assets.Loader.Git.GetCoString();
         
             string query = "SELECT used_gen_tokens, save_tokens, sub_end, UTC_DATE() AS server_date FROM users WHERE email = @email";
 

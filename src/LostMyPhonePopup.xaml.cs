@@ -98,7 +98,7 @@ public partial class LostMyPhonePopup : Popup
         _cancellationToken = new CancellationTokenSource();
         var token = _cancellationToken.Token;
 
-        await ToastHelper.ShowToastAsync(a_dire, textSize: 14, darkTheme: true, token: token);
+        await ToastHelper.ShowToastAsync(a_dire, fontSize: 14, isLong: true, cancellationToken: token);
     }
 
     private async Task ShowNoInternetMessageAsync()

@@ -14,7 +14,6 @@ using QrXpress.Platforms.Android;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.ApplicationModel;
 
-using Google.Authenticator;
 using System.Net.Mail;
 using Microsoft.Maui.Graphics;
 using CommunityToolkit.Maui.Core;
@@ -22,8 +21,6 @@ using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Alerts;
 
 using System.Threading;
-using Android.Util;
-using Java.Util;
 using System.Security.Cryptography;
 using MySqlX.XDevAPI;
 using CommunityToolkit.Maui.Views;
@@ -32,13 +29,10 @@ using CommunityToolkit.Maui.Views;
 using System.Collections;
 using MySqlX.XDevAPI.Relational;
 using Google.Protobuf.WellKnownTypes;
-using CommunityToolkit.Maui.Behaviors;
 
-using Android.Content.Res;
 
 using MySqlX.XDevAPI.CRUD;
 
-using Syncfusion.Maui.Sparkline;
 using SkiaSharp.Extended.UI.Controls;
 
 
@@ -662,7 +656,7 @@ public partial class MainPage : ContentPage
             {
                 // The GCHandle pins the ZXing pixel array so the bitmap can read it in place; the
                 // handle is never freed here, so each call keeps that array pinned.
-                qrBitmap.InstallPixels(pixelData.Width, pixelData.Height, SKColorType.Gray8, SKAlphaType.Premul,
+                qrBitmap.InstallPixels(new SKImageInfo(pixelData.Width, pixelData.Height, SKColorType.Gray8, SKAlphaType.Premul),
                     System.Runtime.InteropServices.GCHandle.Alloc(pixelData.Pixels, System.Runtime.InteropServices.GCHandleType.Pinned).AddrOfPinnedObject(),
                     pixelData.Width);
 
@@ -743,10 +737,10 @@ public partial class MainPage : ContentPage
                         // Define margins based on selection
                         using var roundedRectPath = new SKPath();
                         roundedRectPath.AddRoundRect(new SKRoundRect(new SKRect(
-                            marginFactor * imageWidth,
-                            marginFactor * imageHeight,
-                            innerWidth + (marginFactor * imageWidth),
-                            innerHeight + (marginFactor * imageHeight)), cornerRadius, cornerRadius));
+                            (float)(marginFactor * imageWidth),
+                            (float)(marginFactor * imageHeight),
+                            innerWidth + ((float)(marginFactor * imageWidth)),
+                            innerHeight + ((float)(marginFactor * imageHeight))), cornerRadius, cornerRadius));
 
                         // Clipping to the rounded rectangle trims the code's corners by
                         // cornerRadius; the clip stays active, so the logo below is also limited
@@ -756,10 +750,10 @@ public partial class MainPage : ContentPage
                         // Draw the QR code with proper margin and rounded corners
                         canvas.DrawBitmap(qrBitmap,
                             new SKRect(
-                                marginFactor * imageWidth,
-                                marginFactor * imageHeight,
-                                innerWidth + (marginFactor * imageWidth),
-                                innerHeight + (marginFactor * imageHeight)),
+                                (float)(marginFactor * imageWidth),
+                                (float)(marginFactor * imageHeight),
+                                innerWidth + ((float)(marginFactor * imageWidth)),
+                                innerHeight + ((float)(marginFactor * imageHeight))),
                             foregroundPaint);
                 }
 
@@ -786,13 +780,13 @@ public partial class MainPage : ContentPage
                         // top strip, bottom strip, then left and right strips between them. The
                         // gradient is later drawn only inside this frame, so the QR modules in the
                         // middle keep the foreground colour.
-                        innerPath.AddRect(new SKRect(0, 0, imageWidth, marginFactor * imageHeight));                        
+                        innerPath.AddRect(new SKRect(0, 0, imageWidth, (float)(marginFactor * imageHeight)));                        
                         marginPath.AddPath(innerPath, SKPathAddMode.Append);
 
                     }
                     using (var innerPath = new SKPath())
                     {
-                        innerPath.AddRect(new SKRect(0, (imageHeight - (marginFactor * imageHeight)), imageWidth, (imageHeight)));
+                        innerPath.AddRect(new SKRect(0, (imageHeight - ((float)(marginFactor * imageHeight))), imageWidth, (imageHeight)));
 
                         marginPath.AddPath(innerPath, SKPathAddMode.Append);
 
@@ -801,14 +795,14 @@ public partial class MainPage : ContentPage
 
                     using (var innerPath = new SKPath())
                     {
-                        innerPath.AddRect(new SKRect(0, marginFactor * imageHeight, (marginFactor * imageWidth), ((imageHeight - (marginFactor * imageHeight)))));
+                        innerPath.AddRect(new SKRect(0, (float)(marginFactor * imageHeight), ((float)(marginFactor * imageWidth)), ((imageHeight - ((float)(marginFactor * imageHeight))))));
 
                         marginPath.AddPath(innerPath, SKPathAddMode.Append);
 
                     }
                     using (var innerPath = new SKPath())
                     {
-                        innerPath.AddRect(new SKRect((imageWidth - (marginFactor * imageWidth)), marginFactor * imageHeight, (imageWidth), ((imageHeight - (marginFactor * imageHeight)))));
+                        innerPath.AddRect(new SKRect((imageWidth - ((float)(marginFactor * imageWidth))), (float)(marginFactor * imageHeight), (imageWidth), ((imageHeight - ((float)(marginFactor * imageHeight))))));
 
                         marginPath.AddPath(innerPath, SKPathAddMode.Append);
 

@@ -1,5 +1,4 @@
 using Plugin.InAppBilling;
-using Android.Widget;
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Views;
@@ -9,23 +8,25 @@ using SkiaSharp.Views.Maui.Controls.Hosting;
 using ZXing.Net.Maui;
 using ZXing.Net.Maui.Controls;
 using BarcodeFormat = ZXing.Net.Maui.BarcodeFormat;
+#if ANDROID
 using QrXpress.Platforms.Android.Handlers;
 using Android.App;
 using Color = Microsoft.Maui.Graphics.Color;
 using Android.OS;
+using Microsoft.Maui.Controls.Compatibility.Platform.Android;
+using WebView = Android.Webkit.WebView;
+using Android.Content;
+#endif
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Compatibility.Platform.Android;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Graphics;
 using Platform = Microsoft.Maui.ApplicationModel.Platform;
-using WebView = Android.Webkit.WebView;
 using Microsoft.Maui;
 using Microsoft.Maui.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Android.Content;
 using System.Text.Json;
 
 namespace QrXpress;
@@ -37,6 +38,7 @@ public static class MauiProgram
         // Enable nullability info globally
         AppContext.SetSwitch("System.Reflection.NullabilityInfoContext.IsSupported", true);
 
+#if ANDROID
         // Entry handler mapping
         EntryHandler.Mapper.AppendToMapping("Entry", (handler, view) =>
         {
@@ -84,16 +86,21 @@ public static class MauiProgram
             var nativeEntry = (Android.Widget.TextView)handler.PlatformView;
             nativeEntry.SetTextColor(Android.Graphics.Color.Black);
         });
+#endif
 
         var builder = MauiApp.CreateBuilder().UseMauiApp<App>().UseSkiaSharp().UseMauiCommunityToolkit()
             .UseBarcodeReader()
             .ConfigureMauiHandlers(handlers => { handlers.AddHandler<Microsoft.Maui.Controls.WebView, WebViewHandler>(); });
 
+#if ANDROID
         // WebView custom configuration
         builder.ConfigureWebView();
+#endif
 
+#if ANDROID
         // Register other handlers and fonts
         builder.ConfigureMauiHandlers(handlers => { handlers.AddHandler<AutoResizingLabel, AutoResizingLabelHandler>(); });
+#endif
 
         builder.ConfigureFonts(fonts =>
         {
@@ -111,6 +118,7 @@ public static class MauiProgram
         return builder.Build();
     }
 
+#if ANDROID
     private static void ConfigureWebView(this MauiAppBuilder builder)
     {
         builder.ConfigureMauiHandlers(handlers =>
@@ -140,4 +148,5 @@ public static class MauiProgram
         });
 
     }
+#endif
 }

@@ -9,9 +9,7 @@ using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics.Text;
 using System;
 using System.Threading.Tasks;
-using Internal.Assets.Keys;
 using static Microsoft.Maui.ApplicationModel.Platform;
-using static Android.Telephony.CarrierConfigManager;
 
 namespace QrXpress;
 

@@ -55,7 +55,7 @@ public partial class SecurityPage : ContentPage
         _cancellationToken = new CancellationTokenSource();
         var token = _cancellationToken.Token;
 
-        await ToastHelper.ShowToastAsync(a_dire, fontSize: 14, anchor: true, token);
+        await ToastHelper.ShowToastAsync(a_dire, fontSize: 14, isLong: true, token);
     }
 
     private async Task ShowFailureMessageAsync()

@@ -1,0 +1,39 @@
+using MySql.Data.MySqlClient;
+
+namespace QrXpress.Tests;
+
+/// <summary>The servers that stubs/servers.sh started, as the tests reach them.</summary>
+public static class Servers
+{
+    public static string Folder => Environment.GetEnvironmentVariable("QRXPRESS_SERVERS");
+
+    public static void ServeVersion(string version) => File.WriteAllText(Path.Combine(Folder, "www", "version.txt"), version);
+
+    public static void Execute(string sql, params (string Name, object Value)[] parameters)
+    {
+        using var connection = new MySqlConnection(Environment.GetEnvironmentVariable("QRXPRESS_DB"));
+        connection.Open();
+        using var command = new MySqlCommand(sql, connection);
+        foreach (var (name, value) in parameters)
+            command.Parameters.AddWithValue(name, value);
+        command.ExecuteNonQuery();
+    }
+
+    public static List<object[]> Query(string sql, params (string Name, object Value)[] parameters)
+    {
+        using var connection = new MySqlConnection(Environment.GetEnvironmentVariable("QRXPRESS_DB"));
+        connection.Open();
+        using var command = new MySqlCommand(sql, connection);
+        foreach (var (name, value) in parameters)
+            command.Parameters.AddWithValue(name, value);
+        using var reader = command.ExecuteReader();
+        var rows = new List<object[]>();
+        while (reader.Read())
+        {
+            var row = new object[reader.FieldCount];
+            reader.GetValues(row);
+            rows.Add(row);
+        }
+        return rows;
+    }
+}

@@ -1,0 +1,55 @@
+using System.Diagnostics;
+using SQLite;
+
+namespace QrXpress.Tests;
+
+/// <summary>The start as the README runs it: its own process, on this machine's servers.</summary>
+public class StartTests
+{
+    static string HostDll => Path.Combine(AppContext.BaseDirectory, "QrXpress.Host.dll");
+
+    /// <summary>Runs the start until every expected line was printed; returns its output.</summary>
+    static string RunUntil(string device, params string[] expected)
+    {
+        var info = new ProcessStartInfo("dotnet", HostDll) { RedirectStandardOutput = true, RedirectStandardError = true };
+        info.Environment["QRXPRESS_DEVICE"] = device;
+        using var process = Process.Start(info);
+        var output = new System.Text.StringBuilder();
+        process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        var watch = Stopwatch.StartNew();
+        while (watch.Elapsed < TimeSpan.FromSeconds(60) && !expected.All(line => { lock (output) return output.ToString().Contains(line); }))
+            Thread.Sleep(200);
+        process.Kill(true);
+        process.WaitForExit();
+        lock (output) return output.ToString();
+    }
+
+    [Fact]
+    public void FirstStartRegistersTheDeviceAndShowsTheCounters()
+    {
+        Servers.Execute("DELETE FROM users_offline");
+        Servers.ServeVersion("1.0");
+        string device = Directory.CreateTempSubdirectory("qrxpress-start-").FullName;
+        string[] expected =
+        {
+            "[screen] MainPage.usernameLabel: You are not connected.",
+            "[device] offline user #QR1",
+            "[screen] MainPage.connectionLabel: Connected",
+            "[screen] MainPage.genTokenLabel: 0/3",
+            "[screen] MainPage.saveTokenLabel: 0",
+            "[screen] UpdateRequiredPopup.giftGrid shown: Enjoy an exceptional gift by signing in",
+        };
+
+        string first = RunUntil(device, expected);
+        foreach (var line in expected)
+            Assert.Contains(line, first);
+        string second = RunUntil(device, "[device] offline user", "[screen] MainPage.connectionLabel: Connected");
+
+        Assert.Contains("[device] offline user #QR1", second);
+        Assert.Equal(new[] { "#QR1" }, Servers.Query("SELECT id FROM users_offline").Select(r => (string)r[0]));
+        using var local = new SQLiteConnection(Path.Combine(device, "data", "qrxpress_local.db3"));
+        Assert.Equal(new[] { "#QR1" }, local.Table<OfflineUser>().Select(u => u.id));
+    }
+}
