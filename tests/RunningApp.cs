@@ -1,0 +1,75 @@
+using System.Reflection;
+using CommunityToolkit.Maui.Views;
+using QrXpress.Host;
+using Stubs;
+
+namespace QrXpress.Tests;
+
+/// <summary>
+/// The app started once in the test process, as the start does, on a phone of its own; the
+/// helpers act as a user would (tap, pick) on its UI thread.
+/// </summary>
+public sealed class RunningApp : IDisposable
+{
+    public int Kills;
+
+    public RunningApp()
+    {
+        Phone.Root = Directory.CreateTempSubdirectory("qrxpress-phone-").FullName;
+        Phone.Killed += () => Interlocked.Increment(ref Kills);
+        Servers.ServeVersion("1.0");
+        Start.Launch();
+        WaitFor(() => MainPage.Instance.FindByName<Label>("genTokenLabel") is { IsVisible: true, Text.Length: > 0 });
+    }
+
+    public static MainPage Main => MainPage.Instance;
+
+    public static T Ui<T>(Func<T> func)
+    {
+        T result = default;
+        Start.Ui.Invoke(() => result = func());
+        return result;
+    }
+
+    public static void Ui(Action action) => Start.Ui.Invoke(action);
+
+    public static T View<T>(Element root, string name) where T : Element =>
+        Ui(() => (T)root.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(root)
+            ?? root.FindByName<T>(name));
+
+    public static void WaitFor(Func<bool> condition, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!Ui(condition))
+        {
+            if (DateTime.UtcNow > end)
+                throw new TimeoutException("The app did not get there in time.");
+            Thread.Sleep(100);
+        }
+    }
+
+    public static void Click(Element root, string name) => Ui(() => View<Button>(root, name).SendClicked());
+
+    /// <summary>Taps the view as a finger would: its first tap recognizer fires.</summary>
+    public static void Tap(View view) => Ui(() =>
+        typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(view.GestureRecognizers.OfType<TapGestureRecognizer>().First(), new object[] { view, null }));
+
+    /// <summary>The popup of that type that is open now, once it is.</summary>
+    public static T OpenPopup<T>() where T : Popup
+    {
+        WaitFor(() => Popup.OpenPopups.OfType<T>().Any());
+        return Ui(() => Popup.OpenPopups.OfType<T>().Last());
+    }
+
+    public static bool Shown(string line)
+    {
+        lock (Phone.Shown)
+            return Phone.Shown.Any(s => s.Contains(line));
+    }
+
+    public void Dispose() { }
+}
+
+[CollectionDefinition("app")]
+public class AppCollection : ICollectionFixture<RunningApp> { }
