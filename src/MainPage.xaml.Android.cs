@@ -168,7 +168,7 @@ public partial class MainPage : ContentPage
             "Téléphone" => string.IsNullOrWhiteSpace(contactNumberEntry.Text) ? null :
                           $"BEGIN:VCARD\nVERSION:3.0\nN:{contactNameEntry.Text}\nTEL:{contactNumberEntry.Text}\nEMAIL:{contactEmailEntry.Text}\nEND:VCARD",
 
-            "Donnée Particulière" => string.IsNullOrWhiteSpace(customDataEntry.Text) ? null :
+            "Donnée Inédite" => string.IsNullOrWhiteSpace(customDataEntry.Text) ? null :
                                     customDataEntry.Text,
 
             "Texte Simple" => string.IsNullOrWhiteSpace(simpleTextEntry.Text) ? null :
@@ -198,7 +198,7 @@ public partial class MainPage : ContentPage
 
                 // French cases  
                 "Téléphone" => "Veuillez remplir tous les champs de contact",
-                "Donnée Particulière" => "Veuillez remplir le champ de données personnalisé",
+                "Donnée Inédite" => "Veuillez remplir le champ de données personnalisé",
                 "Texte Simple" => "Veuillez remplir le champ de texte simple",
                 "URL Site Internet" => "Veuillez remplir le champ URL du site",
                 "Connexion Wifi" => "Veuillez remplir tous les champs d'identification wifi",
@@ -652,13 +652,10 @@ public partial class MainPage : ContentPage
 
             // All Skia drawing and the file write run inside this main-thread callback; the method
             // only returns once tcs is completed at the end of it.
-            using (var qrBitmap = new SKBitmap(targetWidth, targetHeight, SKColorType.Gray8, SKAlphaType.Premul))
+            using (var qrBitmap = new SKBitmap(targetWidth, targetHeight, SKColorType.Alpha8, SKAlphaType.Premul))
             {
-                // The GCHandle pins the ZXing pixel array so the bitmap can read it in place; the
-                // handle is never freed here, so each call keeps that array pinned.
-                qrBitmap.InstallPixels(new SKImageInfo(pixelData.Width, pixelData.Height, SKColorType.Gray8, SKAlphaType.Premul),
-                    System.Runtime.InteropServices.GCHandle.Alloc(pixelData.Pixels, System.Runtime.InteropServices.GCHandleType.Pinned).AddrOfPinnedObject(),
-                    pixelData.Width);
+                // The rendered code becomes an alpha mask: opaque on the foreground modules only.
+                qrBitmap.Pixels = pixelData.Pixels.Select(p => p == foregroundColor ? SKColors.Black : SKColors.Transparent).ToArray();
 
 
                 int imageWidth = qrBitmap.Width;
@@ -696,7 +693,6 @@ public partial class MainPage : ContentPage
                     _ => null, // Default case
                 } : null;
 
-                paint.Shader = shader;
 
 
 
@@ -766,7 +762,7 @@ public partial class MainPage : ContentPage
 
                     // Draw the QR code foreground
                     paint.Color = foregroundColor;
-                    canvas.DrawBitmap(qrBitmap, new SKRect(0, 0, imageWidth, imageHeight), paint);
+                    canvas.DrawBitmap(qrBitmap, new SKRect((float)(marginFactor * imageWidth), (float)(marginFactor * imageHeight), imageWidth - (float)(marginFactor * imageWidth), imageHeight - (float)(marginFactor * imageHeight)), paint);
 
                     // Create a shader from the bitmap to apply foreground color
                     using var mPaint = new SKPaint { IsAntialias = true };
@@ -810,8 +806,10 @@ public partial class MainPage : ContentPage
 
                     // Draw the QR code with proper margin and rounded corners
 
+                    canvas.Save();
                     canvas.ClipPath(marginPath,SKClipOperation.Intersect);
                     canvas.DrawRect(SKRect.Create(0, 0, imageWidth, imageHeight), mPaint);
+                    canvas.Restore();
 
                     // Maks ends
 

@@ -82,7 +82,7 @@ public partial class MainPage : ContentPage
     private readonly LocalDbService _dbService;
     private readonly string _connectionString;
     private string id, email, linkedEmail, message, logoPath, lastCachedQrCode, lastSavedQrCode, current_content;
-    private string foregroundColorName, backgroundColorName, marginColorName, marginColorName_2;
+    private string foregroundColorName = "Black", backgroundColorName = "White", marginColorName = "White", marginColorName_2 = "Black";
     private OfflineUser user;
     private int usedGenTokens, saveTokens, maxGenTokens;
     private bool isSubscribed, _isConnected, _IsTransactionResolving, _isDailyChecked, _isSaved;
@@ -1412,7 +1412,7 @@ public partial class MainPage : ContentPage
                  "Téléphone" => string.IsNullOrWhiteSpace(((Entry)FindByName("contactNumberEntry")).Text) ? null :
                      $"BEGIN:VCARD\nVERSION:3.0\nN:{((Entry)FindByName("contactNameEntry")).Text}\nTEL:{((Entry)FindByName("contactNumberEntry")).Text}\nEMAIL:{((Entry)FindByName("contactEmailEntry")).Text}\nEND:VCARD",
 
-                 "Donnée Particulière" => string.IsNullOrWhiteSpace(((Editor)FindByName("customDataEntry")).Text) ? null :
+                 "Donnée Inédite" => string.IsNullOrWhiteSpace(((Editor)FindByName("customDataEntry")).Text) ? null :
                      ((Editor)FindByName("customDataEntry")).Text,
 
                  "Texte Simple" => string.IsNullOrWhiteSpace(((Entry)FindByName("simpleTextEntry")).Text) ? null :
@@ -1642,7 +1642,7 @@ public partial class MainPage : ContentPage
                  "Téléphone" => string.IsNullOrWhiteSpace(((Entry)FindByName("contactNumberEntry")).Text) ? null :
                      $"BEGIN:VCARD\nVERSION:3.0\nN:{((Entry)FindByName("contactNameEntry")).Text}\nTEL:{((Entry)FindByName("contactNumberEntry")).Text}\nEMAIL:{((Entry)FindByName("contactEmailEntry")).Text}\nEND:VCARD",
 
-                 "Donnée Particulière" => string.IsNullOrWhiteSpace(((Editor)FindByName("customDataEntry")).Text) ? null :
+                 "Donnée Inédite" => string.IsNullOrWhiteSpace(((Editor)FindByName("customDataEntry")).Text) ? null :
                      ((Editor)FindByName("customDataEntry")).Text,
 
                  "Texte Simple" => string.IsNullOrWhiteSpace(((Entry)FindByName("simpleTextEntry")).Text) ? null :
@@ -1841,7 +1841,7 @@ public partial class MainPage : ContentPage
                     "Website URL" => (string.IsNullOrWhiteSpace(simpleTextEntry.Text) ? null : httpButton.Text + simpleTextEntry.Text),
                     "Wifi Credentials" => (string.IsNullOrWhiteSpace(wifi_ssidEntry.Text) || string.IsNullOrWhiteSpace(wifi_passwordEntry.Text) ? null : $"WIFI:T:{wifiSecurityEntry.Text};S:{wifi_ssidEntry.Text};P:{wifi_passwordEntry.Text};;"),
                     "Téléphone" => (string.IsNullOrWhiteSpace(contactNumberEntry.Text) ? null : $"BEGIN:VCARD\nVERSION:3.0\nN:{contactNameEntry.Text}\nTEL:{contactNumberEntry.Text}\nEMAIL:{contactEmailEntry.Text}\nEND:VCARD"),
-                    "Donnée Particulière" => (string.IsNullOrWhiteSpace(customDataEntry.Text) ? null : customDataEntry.Text),
+                    "Donnée Inédite" => (string.IsNullOrWhiteSpace(customDataEntry.Text) ? null : customDataEntry.Text),
                     "Texte Simple" => (string.IsNullOrWhiteSpace(simpleTextEntry.Text) ? null : simpleTextEntry.Text),
                     "URL Site Internet" => (string.IsNullOrWhiteSpace(simpleTextEntry.Text) ? null : httpButton.Text + simpleTextEntry.Text),
                     "Connexion Wifi" => (string.IsNullOrWhiteSpace(wifi_ssidEntry.Text) || string.IsNullOrWhiteSpace(wifi_passwordEntry.Text) ? null : $"WIFI:T:{wifiSecurityEntry.Text};S:{wifi_ssidEntry.Text};P:{wifi_passwordEntry.Text};;"),
@@ -2000,7 +2000,7 @@ public partial class MainPage : ContentPage
                     "Website URL" => (string.IsNullOrWhiteSpace(simpleTextEntry.Text) ? null : httpButton.Text + simpleTextEntry.Text),
                     "Wifi Credentials" => (string.IsNullOrWhiteSpace(wifi_ssidEntry.Text) || string.IsNullOrWhiteSpace(wifi_passwordEntry.Text) ? null : $"WIFI:T:{wifiSecurityEntry.Text};S:{wifi_ssidEntry.Text};P:{wifi_passwordEntry.Text};;"),
                     "Téléphone" => (string.IsNullOrWhiteSpace(contactNumberEntry.Text) ? null : $"BEGIN:VCARD\nVERSION:3.0\nN:{contactNameEntry.Text}\nTEL:{contactNumberEntry.Text}\nEMAIL:{contactEmailEntry.Text}\nEND:VCARD"),
-                    "Donnée Particulière" => (string.IsNullOrWhiteSpace(customDataEntry.Text) ? null : customDataEntry.Text),
+                    "Donnée Inédite" => (string.IsNullOrWhiteSpace(customDataEntry.Text) ? null : customDataEntry.Text),
                     "Texte Simple" => (string.IsNullOrWhiteSpace(simpleTextEntry.Text) ? null : simpleTextEntry.Text),
                     "URL Site Internet" => (string.IsNullOrWhiteSpace(simpleTextEntry.Text) ? null : httpButton.Text + simpleTextEntry.Text),
                     "Connexion Wifi" => (string.IsNullOrWhiteSpace(wifi_ssidEntry.Text) || string.IsNullOrWhiteSpace(wifi_passwordEntry.Text) ? null : $"WIFI:T:{wifiSecurityEntry.Text};S:{wifi_ssidEntry.Text};P:{wifi_passwordEntry.Text};;"),
@@ -2129,7 +2129,7 @@ public partial class MainPage : ContentPage
                             $"BEGIN:VCARD\nVERSION:3.0\nN:{contactNameEntry.Text}\nTEL:{contactNumberEntry.Text}\nEMAIL:{contactEmailEntry.Text}\nEND:VCARD";
                     break;
                 }
-            case "Donnée Particulière":
+            case "Donnée Inédite":
                 {
                     if (!string.IsNullOrWhiteSpace(customDataEntry.Text))
                         data = customDataEntry.Text;
@@ -2286,7 +2286,7 @@ public partial class MainPage : ContentPage
             gradientColor1 = colorMap.ContainsKey(marginName) ? colorMap[marginNameDot] : SKColors.White;
             // Uses the same name-presence rule as the margin lookup: when marginName_2 is not
             // a colorMap key, the second gradient colour falls back to white.
-            gradientColor2 = colorMap.ContainsKey(marginName_2) ? colorMap[marginColorName_2] : SKColors.White;
+            gradientColor2 = colorMap.ContainsKey(marginName_2) ? colorMap[marginName_2] : SKColors.White;
             
             // The gradient style chosen in the settings menu must not be empty.
             if (!string.IsNullOrEmpty(marginOptionLabel.Text))

@@ -24,6 +24,25 @@ public sealed class RunningApp : IDisposable
 
     public static MainPage Main => MainPage.Instance;
 
+    public static LocalDbService Db => (LocalDbService)IPlatformApplication.Current.Services.GetService(typeof(LocalDbService));
+
+    public static string DeviceId => Db.GetOfflineUserIdAsync().GetAwaiter().GetResult();
+
+    public OfflineUser LocalUser() => Db.GetInfoAsync(DeviceId).GetAwaiter().GetResult();
+
+    public int RemoteUsedTokens() => Convert.ToInt32(Servers.Query("SELECT used_gen_tokens FROM users_offline WHERE id = @id", ("@id", DeviceId))[0][0]);
+
+    /// <summary>Sets this device's used generation tokens, here and on the server, and lets the page reload them.</summary>
+    public void NewDay(int used = 0)
+    {
+        Servers.Execute("UPDATE users_offline SET used_gen_tokens = @used WHERE id = @id", ("@used", used), ("@id", DeviceId));
+        var user = LocalUser();
+        user.used_gen_tokens = used;
+        Db.Update(user).GetAwaiter().GetResult();
+        Ui(() => Main.UpdateTokenLabels(CancellationToken.None));
+        WaitFor(() => Main.FindByName<Label>("genTokenLabel") is { IsVisible: true } label && label.Text == $"{used}/3");
+    }
+
     public static T Ui<T>(Func<T> func)
     {
         T result = default;

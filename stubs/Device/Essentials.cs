@@ -79,6 +79,14 @@ namespace Microsoft.Maui.Storage
             Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, filename)));
     }
 
+    /// <summary>A file the user picked; it opens from the phone's storage.</summary>
+    public class FileResult(string fullPath)
+    {
+        public string FullPath { get; } = fullPath;
+        public string FileName => Path.GetFileName(FullPath);
+        public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(File.OpenRead(FullPath));
+    }
+
     public static class SecureStorage
     {
         public static bool Remove(string key) => false;
@@ -179,6 +187,8 @@ namespace Microsoft.Maui.ApplicationModel.DataTransfer
 
 namespace Microsoft.Maui.Media
 {
+    using Microsoft.Maui.Storage;
+
     public sealed class MediaPicker
     {
         public static MediaPicker Default { get; } = new();

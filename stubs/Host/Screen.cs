@@ -1,5 +1,6 @@
 // What the screen shows: the texts of a page's or popup's named labels as they change, and the
-// labels inside a named layout when it comes into view.
+// labels inside a named layout when it comes into view. It also scrolls a named scroll view
+// where the app asks, as the platform would, so that the app's ScrollToAsync completes.
 using System.Reflection;
 using Stubs;
 
@@ -22,6 +23,13 @@ public static class Screen
                         if ((e.PropertyName == Label.TextProperty.PropertyName || e.PropertyName == VisualElement.IsVisibleProperty.PropertyName)
                             && !string.IsNullOrEmpty(label.Text) && Seen(label))
                             Phone.Show("screen", $"{owner}.{field.Name}: {label.Text}");
+                    };
+                    break;
+                case ScrollView scroll:
+                    ((IScrollViewController)scroll).ScrollToRequested += (s, e) =>
+                    {
+                        scroll.SetScrolledPosition(e.ScrollX, e.ScrollY);
+                        scroll.SendScrollFinished();
                     };
                     break;
                 case Layout layout:

@@ -2,6 +2,7 @@
 // more. One UI thread with a dispatcher; MauiProgram.CreateMauiApp(); the App creates its window,
 // whose Created runs App.OnStart; the shell's page appears. Alerts and action sheets are printed
 // and answered with their first button (a test may answer otherwise through Answer).
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
@@ -48,13 +49,31 @@ public static class Start
             ((HostApplication)IPlatformApplication.Current).Application = app;
             Window = (Window)app.CreateWindow(null);
             Window.Handler = new HostWindowHandler(new MauiContext(services));
+            // As the platform's window does once it has its context: alerts go to the host.
+            var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Window);
+            alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
             ((IWindow)Window).Created();
             if (Window.Page is Shell shell)
                 ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
-            Screen.Watch(Shell.Current.CurrentPage);
+            ((Application)app).PageAppearing += (s, page) => Show(page);
+            Show(Window.Page);
+            Show(Shell.Current.CurrentPage);
             Window.Page.SendAppearing();
         });
     }
+
+    /// <summary>A page on the screen: the platform has it, so its alerts show, and the screen prints it.</summary>
+    static void Show(Page page)
+    {
+        if ((bool)PlatformEnabled.GetValue(page))
+            return;
+        PlatformEnabled.SetValue(page, true);
+        Screen.Watch(page);
+    }
+
+    static readonly PropertyInfo PlatformEnabled = typeof(Element).Assembly.GetTypes()
+        .Select(t => t.GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+        .First(p => p != null && p.DeclaringType.IsAssignableFrom(typeof(Page)));
 
     /// <summary>Prints the id this device gets in the app's local offline_user table.</summary>
     static async Task ShowOfflineUserAsync()

@@ -1,0 +1,214 @@
+using CommunityToolkit.Maui.Views;
+using SkiaSharp;
+
+namespace QrXpress.Tests;
+
+[Collection("app")]
+public class GenerateTests(RunningApp app)
+{
+    static MainPage Main => RunningApp.Main;
+
+    static T View<T>(string name) where T : Element => RunningApp.View<T>(Main, name);
+
+    static void Set(string entry, string text) => RunningApp.Ui(() => View<InputView>(entry).Text = text);
+
+    /// <summary>Picks an item in the list popup that the button opens.</summary>
+    static void Pick(string button, string item)
+    {
+        RunningApp.Ui(() => ((IButtonController)View<View>(button)).SendClicked());
+        var popup = RunningApp.OpenPopup<DataPopup>();
+        RunningApp.Ui(() => RunningApp.View<CollectionView>(popup, "DataCollectionView").SelectedItem = item);
+        RunningApp.WaitFor(() => !Popup.OpenPopups.Contains(popup));
+    }
+
+    /// <summary>Runs the action and returns the PNG the page then shows.</summary>
+    static string Shows(Action action)
+    {
+        var image = View<Image>("QrCodeImage");
+        RunningApp.Ui(() => image.Source = null);
+        action();
+        RunningApp.WaitFor(() => image.IsVisible && image.Source is FileImageSource && View<Button>("genButton").IsEnabled);
+        return RunningApp.Ui(() => ((FileImageSource)image.Source).File);
+    }
+
+    static string Generate() => Shows(() => RunningApp.Click(Main, "genButton"));
+
+    [Fact]
+    public void GeneratingSpendsOneTokenAndShowsTheCode()
+    {
+        app.NewDay();
+        Pick("dataTypeImageButton", "Simple Text");
+        Set("simpleTextEntry", "Hello QrXpress");
+
+        var file = Generate();
+
+        Assert.Equal("Hello QrXpress", QrImage.Read(file));
+        RunningApp.WaitFor(() => View<Label>("genTokenLabel").Text == "1/3");
+        Assert.Equal(1, app.RemoteUsedTokens());
+        Assert.Equal(1, app.LocalUser().used_gen_tokens);
+    }
+
+    [Fact]
+    public void EachDataTypeGivesItsPayload()
+    {
+        app.NewDay();
+        Pick("dataTypeImageButton", "Contact Number");
+        Set("contactNameEntry", "Ann");
+        Set("contactNumberEntry", "+33 6 12");
+        Set("contactEmailEntry", "ann@example.org");
+        Assert.Equal("BEGIN:VCARD\nVERSION:3.0\nN:Ann\nTEL:+33 6 12\nEMAIL:ann@example.org\nEND:VCARD", QrImage.Read(Generate()));
+
+        Pick("dataTypeImageButton", "Email");
+        Set("email_recipientEditor", "bob@example.org");
+        Set("email_subjectEditor", "Hi there");
+        Set("email_smsEditor", "A&B?");
+        Assert.Equal("mailto:bob@example.org?subject=Hi%20there&body=A%26B%3F", QrImage.Read(Generate()));
+
+        Pick("dataTypeImageButton", "Website URL");
+        Pick("httpButton", "http://");
+        Set("simpleTextEntry", "example.org");
+        Assert.Equal("http://example.org", QrImage.Read(Generate()));
+
+        app.NewDay();
+        Pick("dataTypeImageButton", "SMS");
+        Set("smsNumberEntry", "0612");
+        Set("email_smsEditor", "On my way");
+        Assert.Equal("sms:0612?body=On%20my%20way", QrImage.Read(Generate()));
+
+        Pick("dataTypeImageButton", "Wifi Credentials");
+        Set("wifi_ssidEntry", "Home");
+        Set("wifi_passwordEntry", "secret");
+        Assert.Equal("WIFI:T:WPA;S:Home;P:secret;;", QrImage.Read(Generate()));
+    }
+
+    static void ChooseLanguage(string flag)
+    {
+        RunningApp.Ui(() => View<ImageButton>("langImageButton").SendClicked());
+        var popup = RunningApp.OpenPopup<LanguagePopup>();
+        RunningApp.Ui(() => RunningApp.View<CollectionView>(popup, "LanguageCollectionView").SelectedItem = flag);
+        RunningApp.WaitFor(() => !Popup.OpenPopups.Contains(popup));
+    }
+
+    [Fact]
+    public void FrenchCustomDataIsGenerated()
+    {
+        app.NewDay();
+        ChooseLanguage("france_96.png");
+        try
+        {
+            Pick("dataTypeImageButton", "Donnée Inédite");
+            Set("customDataEntry", "données");
+            Assert.Equal("données", QrImage.Read(Generate()));
+        }
+        finally
+        {
+            ChooseLanguage("usa_96.png");
+        }
+    }
+
+    [Fact]
+    public void ColoursGradientMarginAndLogoAreDrawnAndTheCodeStillReads()
+    {
+        app.NewDay();
+        Pick("dataTypeImageButton", "Simple Text");
+        Set("simpleTextEntry", "styled");
+        Pick("foregroundImageButton", "Navy");
+        Pick("backgroundImageButton", "Yellow");
+        RunningApp.Ui(() => View<Slider>("marginSlider").Value = 20);
+        RunningApp.Ui(() => View<CheckBox>("gradientCheckBox").IsChecked = true);
+        var popup = RunningApp.OpenPopup<DataPopup>();
+        RunningApp.Ui(() => RunningApp.View<CollectionView>(popup, "DataCollectionView").SelectedItem = "Radial");
+        string logo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "logo.png");
+        using (var bitmap = new SKBitmap(64, 64))
+        {
+            bitmap.Erase(SKColors.Red);
+            File.WriteAllBytes(logo, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        Stubs.Phone.PickedPhoto = logo;
+        RunningApp.Click(Main, "logoButton");
+        RunningApp.WaitFor(() => View<Layout>("LogoAbsoluteLayout").IsVisible);
+
+        var file = Generate();
+
+        Assert.Equal("styled", QrImage.Read(file));
+        var colours = QrImage.Colors(file);
+        Assert.Contains(SKColors.Navy, colours.Take(3));
+        Assert.Contains(SKColors.Yellow, colours.Take(3));
+        Assert.Contains(SKColors.Red, colours);
+        RunningApp.Tap(View<Image>("SelectedLogo"));
+        RunningApp.WaitFor(() => !View<Layout>("LogoAbsoluteLayout").IsVisible);
+    }
+
+    [Fact]
+    public void AColourPickedAfterGeneratingRedrawsTheSameContent()
+    {
+        app.NewDay();
+        Pick("dataTypeImageButton", "Simple Text");
+        Set("simpleTextEntry", "again");
+        Generate();
+
+        var file = Shows(() =>
+        {
+            RunningApp.Ui(() => View<ImageButton>("foregroundImageButton").SendClicked());
+            var popup = RunningApp.OpenPopup<DataPopup>();
+            Assert.True(RunningApp.Ui(() => RunningApp.View<Label>(popup, "titleLabel") is { IsVisible: true, Text: "Suggestions" }));
+            RunningApp.Ui(() => RunningApp.View<CollectionView>(popup, "DataCollectionView").SelectedItem = "DarkGreen");
+        });
+
+        Assert.Equal("again", QrImage.Read(file));
+        Assert.Contains(SKColors.DarkGreen, QrImage.Colors(file).Take(2));
+    }
+
+    [Fact]
+    public void ASliderMovedAfterGeneratingRedrawsAtTheChosenLevel()
+    {
+        app.NewDay();
+        Pick("dataTypeImageButton", "Simple Text");
+        Set("simpleTextEntry", "slide");
+        Pick("errorCorrectionImageButton", "H (High)");
+        Generate();
+
+        var file = Shows(() => RunningApp.Ui(() =>
+        {
+            var slider = View<Slider>("cornerSlider");
+            ((ISliderController)slider).SendDragStarted();
+            slider.Value = 10;
+            ((ISliderController)slider).SendDragCompleted();
+        }));
+
+        Assert.Equal("slide", QrImage.Read(file));
+        Assert.Equal("10", RunningApp.Ui(() => View<Label>("cornerValueLabel").Text));
+        RunningApp.WaitFor(() => View<Label>("genTokenLabel").Text == "2/3");
+    }
+
+    [Fact]
+    public void AtTheDailyLimitGenerateIsRefusedAndSpendsNothing()
+    {
+        app.NewDay(used: 3);
+        Pick("dataTypeImageButton", "Simple Text");
+        Set("simpleTextEntry", "one too many");
+
+        RunningApp.Click(Main, "genButton");
+
+        RunningApp.WaitFor(() => RunningApp.Shown("[toast] You reached your daily QR code generation limit."));
+        Assert.Equal(3, app.RemoteUsedTokens());
+        Assert.Equal(3, app.LocalUser().used_gen_tokens);
+    }
+
+    [Fact]
+    public void MissingTypeOrFieldIsToldAndNothingIsGenerated()
+    {
+        app.NewDay();
+        RunningApp.Ui(() => View<Editor>("dataTypeEntry").Text = "");
+        RunningApp.Click(Main, "genButton");
+        RunningApp.WaitFor(() => RunningApp.Shown("[alert] Error 🚫 | Please choose a data type"));
+
+        Pick("dataTypeImageButton", "Wifi Credentials");
+        Set("wifi_ssidEntry", "Home");
+        Set("wifi_passwordEntry", "");
+        RunningApp.Click(Main, "genButton");
+
+        RunningApp.WaitFor(() => RunningApp.Shown("[alert] Error 🚫 | Please fill in all wifi credential fields"));
+        Assert.Equal(0, app.RemoteUsedTokens());
+    }
+}
