@@ -3,36 +3,11 @@ using SkiaSharp;
 
 namespace QrXpress.Tests;
 
+using static OnMainPage;
+
 [Collection("app")]
 public class GenerateTests(RunningApp app)
 {
-    static MainPage Main => RunningApp.Main;
-
-    static T View<T>(string name) where T : Element => RunningApp.View<T>(Main, name);
-
-    static void Set(string entry, string text) => RunningApp.Ui(() => View<InputView>(entry).Text = text);
-
-    /// <summary>Picks an item in the list popup that the button opens.</summary>
-    static void Pick(string button, string item)
-    {
-        RunningApp.Ui(() => ((IButtonController)View<View>(button)).SendClicked());
-        var popup = RunningApp.OpenPopup<DataPopup>();
-        RunningApp.Ui(() => RunningApp.View<CollectionView>(popup, "DataCollectionView").SelectedItem = item);
-        RunningApp.WaitFor(() => !Popup.OpenPopups.Contains(popup));
-    }
-
-    /// <summary>Runs the action and returns the PNG the page then shows.</summary>
-    static string Shows(Action action)
-    {
-        var image = View<Image>("QrCodeImage");
-        RunningApp.Ui(() => image.Source = null);
-        action();
-        RunningApp.WaitFor(() => image.IsVisible && image.Source is FileImageSource && View<Button>("genButton").IsEnabled);
-        return RunningApp.Ui(() => ((FileImageSource)image.Source).File);
-    }
-
-    static string Generate() => Shows(() => RunningApp.Click(Main, "genButton"));
-
     [Fact]
     public void GeneratingSpendsOneTokenAndShowsTheCode()
     {

@@ -32,6 +32,32 @@ public sealed class RunningApp : IDisposable
 
     public int RemoteUsedTokens() => Convert.ToInt32(Servers.Query("SELECT used_gen_tokens FROM users_offline WHERE id = @id", ("@id", DeviceId))[0][0]);
 
+    /// <summary>A signed-in user with these tokens, on the server and on this device; the page reloads them.</summary>
+    public void SignIn(string email, int saveTokens, int paid = 0)
+    {
+        Servers.Execute("DELETE FROM users WHERE email = @email", ("@email", email));
+        Servers.Execute("INSERT INTO users (username, email, password, paid, join_date, save_tokens) VALUES ('Tester', @email, 'pw', @paid, NOW(), @tokens)",
+            ("@email", email), ("@paid", paid), ("@tokens", saveTokens));
+        var user = LocalUser();
+        user.save_tokens = saveTokens;
+        user.paid = paid;
+        user.linked_email = email;
+        Db.Update(user).GetAwaiter().GetResult();
+        UserSession.Instance.LogIn("Tester", email, false);
+        NewDay();
+    }
+
+    public void SignOut()
+    {
+        UserSession.Instance.LogOut();
+        var user = LocalUser();
+        user.save_tokens = 0;
+        user.paid = 0;
+        user.linked_email = null;
+        Db.Update(user).GetAwaiter().GetResult();
+        NewDay();
+    }
+
     /// <summary>Sets this device's used generation tokens, here and on the server, and lets the page reload them.</summary>
     public void NewDay(int used = 0)
     {
@@ -40,7 +66,7 @@ public sealed class RunningApp : IDisposable
         user.used_gen_tokens = used;
         Db.Update(user).GetAwaiter().GetResult();
         Ui(() => Main.UpdateTokenLabels(CancellationToken.None));
-        WaitFor(() => Main.FindByName<Label>("genTokenLabel") is { IsVisible: true } label && label.Text == $"{used}/3");
+        WaitFor(() => Main.FindByName<Label>("genTokenLabel") is { IsVisible: true } label && (label.Text.StartsWith($"{used}/") || label.Text == "∞"));
     }
 
     public static T Ui<T>(Func<T> func)
@@ -69,10 +95,15 @@ public sealed class RunningApp : IDisposable
 
     public static void Click(Element root, string name) => Ui(() => View<Button>(root, name).SendClicked());
 
-    /// <summary>Taps the view as a finger would: its first tap recognizer fires.</summary>
-    public static void Tap(View view) => Ui(() =>
+    /// <summary>Taps the view as a finger would: the nearest tap recognizer, on it or around it, fires.</summary>
+    public static void Tap(Element element) => Ui(() =>
+    {
+        var view = (View)element;
+        while (!view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+            view = (View)view.Parent;
         typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(view.GestureRecognizers.OfType<TapGestureRecognizer>().First(), new object[] { view, null }));
+            .Invoke(view.GestureRecognizers.OfType<TapGestureRecognizer>().First(), new object[] { view, null });
+    });
 
     /// <summary>The popup of that type that is open now, once it is.</summary>
     public static T OpenPopup<T>() where T : Popup

@@ -1,0 +1,34 @@
+using CommunityToolkit.Maui.Views;
+
+namespace QrXpress.Tests;
+
+/// <summary>What a user does on MainPage: fill its views, pick in its lists, tap Generate.</summary>
+public static class OnMainPage
+{
+    public static MainPage Main => RunningApp.Main;
+
+    public static T View<T>(string name) where T : Element => RunningApp.View<T>(Main, name);
+
+    public static void Set(string entry, string text) => RunningApp.Ui(() => View<InputView>(entry).Text = text);
+
+    /// <summary>Picks an item in the list popup that the button opens.</summary>
+    public static void Pick(string button, string item)
+    {
+        RunningApp.Ui(() => ((IButtonController)View<View>(button)).SendClicked());
+        var popup = RunningApp.OpenPopup<DataPopup>();
+        RunningApp.Ui(() => RunningApp.View<CollectionView>(popup, "DataCollectionView").SelectedItem = item);
+        RunningApp.WaitFor(() => !Popup.OpenPopups.Contains(popup));
+    }
+
+    /// <summary>Runs the action and returns the PNG the page then shows.</summary>
+    public static string Shows(Action action)
+    {
+        var image = View<Image>("QrCodeImage");
+        RunningApp.Ui(() => image.Source = null);
+        action();
+        RunningApp.WaitFor(() => image.IsVisible && image.Source is FileImageSource && View<Button>("genButton").IsEnabled);
+        return RunningApp.Ui(() => ((FileImageSource)image.Source).File);
+    }
+
+    public static string Generate() => Shows(() => RunningApp.Click(Main, "genButton"));
+}
