@@ -13,7 +13,7 @@ export QRXPRESS_VERSION_FILE=localhost/version
 
 qrxpress_servers() {
     local dir=$QRXPRESS_SERVERS
-    mkdir -p "$dir/www" "$dir/mail"
+    mkdir -p "$dir/www" "$dir/mail/tmp" "$dir/mail/new" "$dir/mail/cur"
     if ! command -v mariadbd >/dev/null || ! /usr/bin/python3 -c "import aiosmtpd" 2>/dev/null; then
         apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server python3-aiosmtpd openssl ca-certificates >/dev/null
     fi
@@ -32,7 +32,7 @@ qrxpress_servers() {
             --pid-file="$dir/mysql.pid" --log-error="$dir/mysql.log" >/dev/null 2>&1 &)
         for _ in $(seq 60); do mariadb-admin --socket="$dir/mysql.sock" ping >/dev/null 2>&1 && break; sleep 0.5; done
     fi
-    mariadb --socket="$dir/mysql.sock" -e "CREATE DATABASE IF NOT EXISTS qrxpress; CREATE USER IF NOT EXISTS 'qrxpress'@'127.0.0.1' IDENTIFIED BY 'qrxpress'; GRANT ALL ON qrxpress.* TO 'qrxpress'@'127.0.0.1';"
+    mariadb --socket="$dir/mysql.sock" -e "CREATE DATABASE IF NOT EXISTS qrxpress; CREATE USER IF NOT EXISTS 'qrxpress'@'127.0.0.1' IDENTIFIED BY 'qrxpress'; GRANT ALL ON \`qrxpress%\`.* TO 'qrxpress'@'127.0.0.1';"
     mariadb --socket="$dir/mysql.sock" qrxpress < "$QRXPRESS_ROOT/db/schema.sql"
     if ! (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null; then
         (cd "$dir" && /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:587 --tlscert "$dir/cert.pem" --tlskey "$dir/key.pem" \

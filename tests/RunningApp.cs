@@ -24,6 +24,10 @@ public sealed class RunningApp : IDisposable
 
     public static MainPage Main => MainPage.Instance;
 
+    /// <summary>A value the app keeps in its preferences on the phone.</summary>
+    public static string Stored(string key) =>
+        System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Phone.Root, "preferences.json"))).GetValueOrDefault(key);
+
     public static LocalDbService Db => (LocalDbService)IPlatformApplication.Current.Services.GetService(typeof(LocalDbService));
 
     public static string DeviceId => Db.GetOfflineUserIdAsync().GetAwaiter().GetResult();
@@ -47,8 +51,17 @@ public sealed class RunningApp : IDisposable
         NewDay();
     }
 
+    /// <summary>Signs out and goes back to MainPage when disposed, whatever the test did.</summary>
+    public IDisposable SigningOut() => new Finally(SignOut);
+
+    sealed class Finally(Action action) : IDisposable
+    {
+        public void Dispose() => action();
+    }
+
     public void SignOut()
     {
+        Ui(() => Shell.Current.Navigation.PopToRootAsync());
         UserSession.Instance.LogOut();
         var user = LocalUser();
         user.save_tokens = 0;

@@ -19,9 +19,22 @@ public static class Servers
         command.ExecuteNonQuery();
     }
 
-    public static List<object[]> Query(string sql, params (string Name, object Value)[] parameters)
+    /// <summary>A new, empty server database with the app's tables; returns its connection string.</summary>
+    public static string NewDatabase(string name)
     {
-        using var connection = new MySqlConnection(Environment.GetEnvironmentVariable("QRXPRESS_DB"));
+        Execute($"DROP DATABASE IF EXISTS {name}; CREATE DATABASE {name}");
+        var database = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("QRXPRESS_DB")) { Database = name }.ConnectionString;
+        using var connection = new MySqlConnection(database);
+        connection.Open();
+        new MySqlCommand(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "schema.sql")), connection).ExecuteNonQuery();
+        return database;
+    }
+
+    public static List<object[]> Query(string sql, params (string Name, object Value)[] parameters) => Query(sql, Environment.GetEnvironmentVariable("QRXPRESS_DB"), parameters);
+
+    public static List<object[]> Query(string sql, string database, params (string Name, object Value)[] parameters)
+    {
+        using var connection = new MySqlConnection(database);
         connection.Open();
         using var command = new MySqlCommand(sql, connection);
         foreach (var (name, value) in parameters)

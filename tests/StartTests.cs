@@ -9,10 +9,13 @@ public class StartTests
     static string HostDll => Path.Combine(AppContext.BaseDirectory, "QrXpress.Host.dll");
 
     /// <summary>Runs the start until every expected line was printed; returns its output.</summary>
-    static string RunUntil(string device, params string[] expected)
+    public static string RunUntil(string device, params string[] expected) => RunUntil(device, Environment.GetEnvironmentVariable("QRXPRESS_DB"), expected);
+
+    static string RunUntil(string device, string database, params string[] expected)
     {
         var info = new ProcessStartInfo("dotnet", HostDll) { RedirectStandardOutput = true, RedirectStandardError = true };
         info.Environment["QRXPRESS_DEVICE"] = device;
+        info.Environment["QRXPRESS_DB"] = database;
         using var process = Process.Start(info);
         var output = new System.Text.StringBuilder();
         process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
@@ -29,7 +32,7 @@ public class StartTests
     [Fact]
     public void FirstStartRegistersTheDeviceAndShowsTheCounters()
     {
-        Servers.Execute("DELETE FROM users_offline");
+        string server = Servers.NewDatabase("qrxpress_start");
         Servers.ServeVersion("1.0");
         string device = Directory.CreateTempSubdirectory("qrxpress-start-").FullName;
         string[] expected =
@@ -42,13 +45,13 @@ public class StartTests
             "[screen] UpdateRequiredPopup.giftGrid shown: Enjoy an exceptional gift by signing in",
         };
 
-        string first = RunUntil(device, expected);
+        string first = RunUntil(device, server, expected);
         foreach (var line in expected)
             Assert.Contains(line, first);
-        string second = RunUntil(device, "[device] offline user", "[screen] MainPage.connectionLabel: Connected");
+        string second = RunUntil(device, server, "[device] offline user", "[screen] MainPage.connectionLabel: Connected");
 
         Assert.Contains("[device] offline user #QR1", second);
-        Assert.Equal(new[] { "#QR1" }, Servers.Query("SELECT id FROM users_offline").Select(r => (string)r[0]));
+        Assert.Equal(new[] { "#QR1" }, Servers.Query("SELECT id FROM users_offline", server).Select(r => (string)r[0]));
         using var local = new SQLiteConnection(Path.Combine(device, "data", "qrxpress_local.db3"));
         Assert.Equal(new[] { "#QR1" }, local.Table<OfflineUser>().Select(u => u.id));
     }
