@@ -73,6 +73,42 @@ public class AccountTests(RunningApp app)
         RunningApp.Ui(() => Shell.Current.Navigation.PopToRootAsync());
     }
 
+    [Fact]
+    public void SignUpRefusesAUsedAddressAMismatchAnEmptyFieldAndAWrongCode()
+    {
+        const string email = "refused@example.org";
+        Account("taken@example.org", "pw");
+        Servers.Execute("DELETE FROM users WHERE email = @e", ("@e", email));
+        OpenAccountRow("accountImage");
+        var signUp = OnTop<SignUpPage>();
+        void Fill(string user, string mail, string pass, string confirmation) => RunningApp.Ui(() =>
+        {
+            RunningApp.View<Entry>(signUp, "pseudo").Text = user;
+            RunningApp.View<Entry>(signUp, "mail").Text = mail;
+            RunningApp.View<Entry>(signUp, "pass").Text = pass;
+            RunningApp.View<Entry>(signUp, "pass_confirmed").Text = confirmation;
+        });
+        void Submit(string user, string mail, string pass, string confirmation, string told)
+        {
+            RunningApp.WaitFor(() => RunningApp.View<Button>(signUp, "saveButton").IsVisible);
+            Fill(user, mail, pass, confirmation);
+            RunningApp.Click(signUp, "saveButton");
+            RunningApp.WaitFor(() => RunningApp.Shown(told));
+        }
+
+        Submit("", email, "pw", "pw", "[alert] Warning ❌ | Please fill in all fields.");
+        Submit("Someone", email, "pw", "other", "[alert] Warning ❌ | Password must be strictly identical");
+        Submit("Someone", "taken@example.org", "pw", "pw", "[alert] Failure ⛔ | We are sorry but this particular address is already used.");
+        RunningApp.WaitFor(() => RunningApp.View<Button>(signUp, "saveButton").IsVisible);
+        Fill("Someone", email, "pw", "pw");
+        string code = MailedCode(email, () => RunningApp.Click(signUp, "saveButton"));
+        EnterCode(code == "123456" ? "654321" : "123456");
+
+        RunningApp.WaitFor(() => RunningApp.Shown("[alert] Error 🚫 | Invalid verification code."));
+        Assert.Empty(Servers.Query("SELECT email FROM users WHERE email = @e", ("@e", email)));
+        RunningApp.Ui(() => Shell.Current.Navigation.PopToRootAsync());
+    }
+
     /// <summary>A user on the server whose account this device is linked to.</summary>
     static void Account(string email, string password, int beneficiary = 0)
     {
