@@ -56,14 +56,6 @@ public class GenerateTests(RunningApp app)
         Assert.Equal("WIFI:T:WPA;S:Home;P:secret;;", QrImage.Read(Generate()));
     }
 
-    static void ChooseLanguage(string flag)
-    {
-        RunningApp.Ui(() => View<ImageButton>("langImageButton").SendClicked());
-        var popup = RunningApp.OpenPopup<LanguagePopup>();
-        RunningApp.Ui(() => RunningApp.View<CollectionView>(popup, "LanguageCollectionView").SelectedItem = flag);
-        RunningApp.WaitFor(() => !Popup.OpenPopups.Contains(popup));
-    }
-
     [Fact]
     public void FrenchCustomDataIsGenerated()
     {

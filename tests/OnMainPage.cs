@@ -31,4 +31,12 @@ public static class OnMainPage
     }
 
     public static string Generate() => Shows(() => RunningApp.Click(Main, "genButton"));
+
+    public static void ChooseLanguage(string flag)
+    {
+        RunningApp.Ui(() => View<ImageButton>("langImageButton").SendClicked());
+        var popup = RunningApp.OpenPopup<LanguagePopup>();
+        RunningApp.Ui(() => RunningApp.View<CollectionView>(popup, "LanguageCollectionView").SelectedItem = flag);
+        RunningApp.WaitFor(() => !Popup.OpenPopups.Contains(popup));
+    }
 }

@@ -9,13 +9,13 @@ public class StartTests
     static string HostDll => Path.Combine(AppContext.BaseDirectory, "QrXpress.Host.dll");
 
     /// <summary>Runs the start until every expected line was printed; returns its output.</summary>
-    public static string RunUntil(string device, params string[] expected) => RunUntil(device, Environment.GetEnvironmentVariable("QRXPRESS_DB"), expected);
+    public static string RunUntil(string device, params string[] expected) => RunUntil(device, ("QRXPRESS_DB", Environment.GetEnvironmentVariable("QRXPRESS_DB")), expected);
 
-    static string RunUntil(string device, string database, params string[] expected)
+    public static string RunUntil(string device, (string Name, string Value) setting, params string[] expected)
     {
         var info = new ProcessStartInfo("dotnet", HostDll) { RedirectStandardOutput = true, RedirectStandardError = true };
         info.Environment["QRXPRESS_DEVICE"] = device;
-        info.Environment["QRXPRESS_DB"] = database;
+        info.Environment[setting.Name] = setting.Value;
         using var process = Process.Start(info);
         var output = new System.Text.StringBuilder();
         process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
@@ -45,10 +45,10 @@ public class StartTests
             "[screen] UpdateRequiredPopup.giftGrid shown: Enjoy an exceptional gift by signing in",
         };
 
-        string first = RunUntil(device, server, expected);
+        string first = RunUntil(device, ("QRXPRESS_DB", server), expected);
         foreach (var line in expected)
             Assert.Contains(line, first);
-        string second = RunUntil(device, server, "[device] offline user", "[screen] MainPage.connectionLabel: Connected");
+        string second = RunUntil(device, ("QRXPRESS_DB", server), "[device] offline user", "[screen] MainPage.connectionLabel: Connected");
 
         Assert.Contains("[device] offline user #QR1", second);
         Assert.Equal(new[] { "#QR1" }, Servers.Query("SELECT id FROM users_offline", server).Select(r => (string)r[0]));
