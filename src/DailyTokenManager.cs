@@ -137,11 +137,10 @@ public sealed class DailyTokenManager
         }
         finally
         {
+            // The local reset also records today's date, so it runs whether or not the server's did.
             if (!resetSuccessful)
-            {
                 Log.Info("Fallback to local database update.");
-                await ResetTokensLocally();
-            }
+            await ResetTokensLocally();
         }
     }
 

@@ -99,8 +99,8 @@ public partial class InfoPopup : Popup
                         {
                             int genTokenValue = reader.GetInt32(0);
                             int saveTokenValue = reader.GetInt32(1);
-                            DateTime subEnd = reader.GetDateTime(2);
                             DateTime serverDate = reader.GetDateTime(3);
+                            DateTime subEnd = reader.IsDBNull(2) ? serverDate : reader.GetDateTime(2);
 
                             TimeSpan subTime = subEnd - serverDate;
                             int days = subTime.Days;

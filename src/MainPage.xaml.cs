@@ -3896,7 +3896,7 @@ public partial class MainPage : ContentPage
                 int userRowsAffected = 0, offlineRowsAffected = 0;
 
                 await using (var command = new MySqlCommand(
-                    "UPDATE users SET save_tokens = @pendingSaveTokens WHERE email = @Email",
+                    "UPDATE users SET save_tokens = save_tokens + @pendingSaveTokens WHERE email = @Email",
                     connection, transaction))
                 {
                     command.Parameters.AddWithValue("@pendingSaveTokens", pendingSaveTokens);
@@ -3906,7 +3906,7 @@ public partial class MainPage : ContentPage
                 }
 
                 await using (var command = new MySqlCommand(
-                    "UPDATE users_offline SET save_tokens = @pendingSaveTokens WHERE id = @Id",
+                    "UPDATE users_offline SET save_tokens = save_tokens + @pendingSaveTokens WHERE id = @Id",
                     connection, transaction))
                 {
                     command.Parameters.AddWithValue("@pendingSaveTokens", pendingSaveTokens);

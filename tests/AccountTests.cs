@@ -70,7 +70,7 @@ public class AccountTests(RunningApp app)
         OnTop<ConnectionPage>();
         Assert.Equal("Newcomer", Servers.Query("SELECT username FROM users WHERE email = @e", ("@e", email)).Single()[0]);
         Assert.Equal(email, Servers.Query("SELECT linked_email FROM users_offline WHERE id = @id", ("@id", RunningApp.DeviceId)).Single()[0]);
-        RunningApp.Ui(() => Shell.Current.Navigation.PopToRootAsync());
+        RunningApp.BackToMainPage();
     }
 
     [Fact]
@@ -106,16 +106,19 @@ public class AccountTests(RunningApp app)
 
         RunningApp.WaitFor(() => RunningApp.Shown("[alert] Error 🚫 | Invalid verification code."));
         Assert.Empty(Servers.Query("SELECT email FROM users WHERE email = @e", ("@e", email)));
-        RunningApp.Ui(() => Shell.Current.Navigation.PopToRootAsync());
+        RunningApp.BackToMainPage();
     }
 
     /// <summary>A user on the server whose account this device is linked to.</summary>
-    static void Account(string email, string password, int beneficiary = 0)
+    void Account(string email, string password, int beneficiary = 0)
     {
+        var user = app.LocalUser();
+        user.beneficiary = beneficiary;
+        RunningApp.Save(user);
         Servers.Execute("DELETE FROM users WHERE email = @e", ("@e", email));
         Servers.Execute("INSERT INTO users (username, email, password, paid, join_date, beneficiary) VALUES ('Member', @e, @p, 0, NOW(), @b)",
             ("@e", email), ("@p", password), ("@b", beneficiary));
-        Servers.Execute("UPDATE users_offline SET linked_email = @e, beneficiary = 0 WHERE id = @id", ("@e", email), ("@id", RunningApp.DeviceId));
+        Servers.Execute("UPDATE users_offline SET linked_email = @e, beneficiary = @b WHERE id = @id", ("@e", email), ("@b", beneficiary), ("@id", RunningApp.DeviceId));
     }
 
     static ConnectionPage OpenSignIn()
@@ -140,10 +143,6 @@ public class AccountTests(RunningApp app)
     {
         const string email = "member@example.org";
         Account(email, "pw1");
-        var user = app.LocalUser();
-        user.beneficiary = 0;
-        user.save_tokens = 0;
-        RunningApp.Db.Update(user).GetAwaiter().GetResult();
         var page = OpenSignIn();
         using var signOut = app.SigningOut();
 
@@ -178,7 +177,7 @@ public class AccountTests(RunningApp app)
         RunningApp.WaitFor(() => RunningApp.Shown("[alert] Warning ⛔ | Please fill in all fields."));
 
         Assert.False(UserSession.Instance.IsLoggedIn);
-        RunningApp.Ui(() => Shell.Current.Navigation.PopToRootAsync());
+        RunningApp.BackToMainPage();
     }
 
     /// <summary>Signs in through the sign-in page with the code mailed for it.</summary>
@@ -187,7 +186,7 @@ public class AccountTests(RunningApp app)
         var page = OpenSignIn();
         EnterCode(MailedCode(email, () => SignInWith(page, email, password, remember)));
         RunningApp.WaitFor(() => RunningApp.View<Grid>(page, "premiumGrid").IsVisible);
-        RunningApp.Ui(() => Shell.Current.Navigation.PopToRootAsync());
+        RunningApp.BackToMainPage();
     }
 
     /// <summary>What MainPage greets with at the next start, once its counters are shown.</summary>

@@ -30,9 +30,14 @@ public sealed class RunningApp : IDisposable
 
     public static LocalDbService Db => (LocalDbService)IPlatformApplication.Current.Services.GetService(typeof(LocalDbService));
 
-    public static string DeviceId => Db.GetOfflineUserIdAsync().GetAwaiter().GetResult();
+    /// <summary>Waits for the app's local database off the UI thread, so that a wait on it cannot hold that thread.</summary>
+    public static T Local<T>(Func<LocalDbService, Task<T>> read) => Task.Run(() => read(Db)).GetAwaiter().GetResult();
 
-    public OfflineUser LocalUser() => Db.GetInfoAsync(DeviceId).GetAwaiter().GetResult();
+    public static string DeviceId => Local(db => db.GetOfflineUserIdAsync());
+
+    public OfflineUser LocalUser() => Local(db => db.GetInfoAsync(DeviceId));
+
+    public static void Save(OfflineUser user) => Local(async db => { await db.Update(user); return 0; });
 
     public int RemoteUsedTokens() => Convert.ToInt32(Servers.Query("SELECT used_gen_tokens FROM users_offline WHERE id = @id", ("@id", DeviceId))[0][0]);
 
@@ -46,7 +51,7 @@ public sealed class RunningApp : IDisposable
         user.save_tokens = saveTokens;
         user.paid = paid;
         user.linked_email = email;
-        Db.Update(user).GetAwaiter().GetResult();
+        Save(user);
         UserSession.Instance.LogIn("Tester", email, false);
         NewDay();
     }
@@ -59,15 +64,28 @@ public sealed class RunningApp : IDisposable
         public void Dispose() => action();
     }
 
+    /// <summary>Goes back to MainPage and waits for what its reappearing starts (the data sync) to end.</summary>
+    public static void BackToMainPage()
+    {
+        if (Ui(() => Shell.Current.CurrentPage is MainPage && Shell.Current.Navigation.ModalStack.Count == 0))
+            return;
+        int mark;
+        lock (Phone.Shown)
+            mark = Phone.Shown.Count;
+        Ui(() => Shell.Current.Navigation.PopToRootAsync());
+        WaitFor(() => { lock (Phone.Shown) return Phone.Shown.Skip(mark).Any(l => l == "[screen] MainPage.connectionLabel: Data syncing..."); });
+        WaitFor(() => !Main.FindByName<Layout>("connectionLayout").IsVisible);
+    }
+
     public void SignOut()
     {
-        Ui(() => Shell.Current.Navigation.PopToRootAsync());
+        BackToMainPage();
         UserSession.Instance.LogOut();
         var user = LocalUser();
         user.save_tokens = 0;
         user.paid = 0;
         user.linked_email = null;
-        Db.Update(user).GetAwaiter().GetResult();
+        Save(user);
         NewDay();
     }
 
@@ -77,7 +95,7 @@ public sealed class RunningApp : IDisposable
         Servers.Execute("UPDATE users_offline SET used_gen_tokens = @used WHERE id = @id", ("@used", used), ("@id", DeviceId));
         var user = LocalUser();
         user.used_gen_tokens = used;
-        Db.Update(user).GetAwaiter().GetResult();
+        Save(user);
         Ui(() => Main.UpdateTokenLabels(CancellationToken.None));
         WaitFor(() => Main.FindByName<Label>("genTokenLabel") is { IsVisible: true } label && (label.Text.StartsWith($"{used}/") || label.Text == "∞"));
     }

@@ -34,7 +34,7 @@ public class UpdatePromptTests(RunningApp app)
     {
         var user = app.LocalUser();
         user.beneficiary = beneficiary;
-        RunningApp.Db.Update(user).GetAwaiter().GetResult();
+        RunningApp.Save(user);
     }
 
     [Fact]

@@ -44,6 +44,16 @@ public class InAppBillingImplementation : IInAppBilling
             paying.Add(productId);
     }
 
+    /// <summary>A test's own call: the store forgets every purchase.</summary>
+    public void ClearPurchases()
+    {
+        lock (owned)
+        {
+            paying.Clear();
+            owned.Clear();
+        }
+    }
+
     public Task<bool> ConnectAsync(bool enablePendingPurchases = true) => Task.FromResult(true);
 
     public Task DisconnectAsync() => Task.CompletedTask;
