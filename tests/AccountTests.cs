@@ -153,6 +153,7 @@ public class AccountTests(RunningApp app)
         Assert.Equal(email, RunningApp.Stored("Email"));
         Assert.Equal("True", RunningApp.Stored("IsLoggedIn"));
         Assert.True(RunningApp.Shown("[alert] Enjoy ! | You have obtained a backup token for free"));
+        Assert.True(RunningApp.Shown("[toast] No active subscription found."));
         Assert.Equal(new object[] { 1, 1 }, Servers.Query("SELECT save_tokens, beneficiary FROM users WHERE email = @e", ("@e", email)).Single().Select(Convert.ToInt32).Cast<object>());
         Assert.Equal(1, Convert.ToInt32(Servers.Query("SELECT beneficiary FROM users_offline WHERE id = @id", ("@id", RunningApp.DeviceId)).Single()[0]));
         Assert.Equal(email, app.LocalUser().linked_email);
