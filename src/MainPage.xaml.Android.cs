@@ -669,8 +669,8 @@ public partial class MainPage : ContentPage
                 var canvas = surface.Canvas;
 
 
-                // The shader is built only in gradient mode, so in normal mode paint.Shader stays
-                // null and only the flat colours below are used.
+                // The shader is built only in gradient mode, where it paints the margin frame only;
+                // the modules keep the flat foreground colour.
                 var shader = isGradient ? gradientType switch
                 {
                     GradientType.Linear => SKShader.CreateLinearGradient(
