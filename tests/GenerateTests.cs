@@ -107,6 +107,38 @@ public class GenerateTests(RunningApp app)
     }
 
     [Fact]
+    public void ALogoIsTurnedByItsExifOrientation()
+    {
+        app.NewDay();
+        Pick("dataTypeImageButton", "Simple Text");
+        Set("simpleTextEntry", "turned");
+        RunningApp.Ui(() => View<CheckBox>("normalCheckBox").IsChecked = true);
+        // A photo taken sideways: red on its left, blue on its right, EXIF orientation 6 (turn 90° clockwise).
+        using var photo = new SKBitmap(64, 32);
+        using (var canvas = new SKCanvas(photo))
+        {
+            canvas.DrawRect(0, 0, 32, 32, new SKPaint { Color = SKColors.Red });
+            canvas.DrawRect(32, 0, 32, 32, new SKPaint { Color = SKColors.Blue });
+        }
+        var jpeg = photo.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray();
+        byte[] exif = { 0xFF, 0xE1, 0, 34, (byte)'E', (byte)'x', (byte)'i', (byte)'f', 0, 0, (byte)'I', (byte)'I', 42, 0, 8, 0, 0, 0,
+            1, 0, 0x12, 0x01, 3, 0, 1, 0, 0, 0, 6, 0, 0, 0, 0, 0, 0, 0 };
+        string logo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sideways.jpg");
+        File.WriteAllBytes(logo, jpeg.Take(2).Concat(exif).Concat(jpeg.Skip(2)).ToArray());
+        Stubs.Phone.PickedPhoto = logo;
+        RunningApp.Click(Main, "logoButton");
+        RunningApp.WaitFor(() => View<Layout>("LogoAbsoluteLayout").IsVisible);
+
+        var file = Generate();
+
+        using var code = SKBitmap.Decode(file);
+        double Row(Func<SKColor, bool> colour) => Enumerable.Range(0, code.Height).SelectMany(y => Enumerable.Range(0, code.Width).Where(x => colour(code.GetPixel(x, y))).Select(x => (double)y)).Average();
+        Assert.True(Row(c => c.Red > 200 && c.Blue < 60) < Row(c => c.Blue > 200 && c.Red < 60), "red is above blue once turned");
+        RunningApp.Tap(View<Image>("SelectedLogo"));
+        RunningApp.WaitFor(() => !View<Layout>("LogoAbsoluteLayout").IsVisible);
+    }
+
+    [Fact]
     public void AColourPickedAfterGeneratingRedrawsTheSameContent()
     {
         app.NewDay();
