@@ -91,9 +91,7 @@ public class GenerateTests(RunningApp app)
             bitmap.Erase(SKColors.Red);
             File.WriteAllBytes(logo, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
         }
-        Stubs.Phone.PickedPhoto = logo;
-        RunningApp.Click(Main, "logoButton");
-        RunningApp.WaitFor(() => View<Layout>("LogoAbsoluteLayout").IsVisible);
+        PickLogo(logo);
 
         var file = Generate();
 
@@ -102,8 +100,7 @@ public class GenerateTests(RunningApp app)
         Assert.Contains(SKColors.Navy, colours.Take(3));
         Assert.Contains(SKColors.Yellow, colours.Take(3));
         Assert.Contains(SKColors.Red, colours);
-        RunningApp.Tap(View<Image>("SelectedLogo"));
-        RunningApp.WaitFor(() => !View<Layout>("LogoAbsoluteLayout").IsVisible);
+        RemoveLogo();
     }
 
     [Fact]
@@ -125,17 +122,14 @@ public class GenerateTests(RunningApp app)
             1, 0, 0x12, 0x01, 3, 0, 1, 0, 0, 0, 6, 0, 0, 0, 0, 0, 0, 0 };
         string logo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sideways.jpg");
         File.WriteAllBytes(logo, jpeg.Take(2).Concat(exif).Concat(jpeg.Skip(2)).ToArray());
-        Stubs.Phone.PickedPhoto = logo;
-        RunningApp.Click(Main, "logoButton");
-        RunningApp.WaitFor(() => View<Layout>("LogoAbsoluteLayout").IsVisible);
+        PickLogo(logo);
 
         var file = Generate();
 
         using var code = SKBitmap.Decode(file);
         double Row(Func<SKColor, bool> colour) => Enumerable.Range(0, code.Height).SelectMany(y => Enumerable.Range(0, code.Width).Where(x => colour(code.GetPixel(x, y))).Select(x => (double)y)).Average();
         Assert.True(Row(c => c.Red > 200 && c.Blue < 60) < Row(c => c.Blue > 200 && c.Red < 60), "red is above blue once turned");
-        RunningApp.Tap(View<Image>("SelectedLogo"));
-        RunningApp.WaitFor(() => !View<Layout>("LogoAbsoluteLayout").IsVisible);
+        RemoveLogo();
     }
 
     [Fact]

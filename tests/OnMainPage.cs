@@ -41,4 +41,19 @@ public static class OnMainPage
         RunningApp.Ui(() => RunningApp.View<CollectionView>(popup, "LanguageCollectionView").SelectedItem = flag);
         RunningApp.WaitFor(() => !Popup.OpenPopups.Contains(popup));
     }
+
+    /// <summary>Picks this photo as the logo, through the photo picker.</summary>
+    public static void PickLogo(string path)
+    {
+        Stubs.Phone.PickedPhoto = path;
+        RunningApp.Click(Main, "logoButton");
+        RunningApp.WaitFor(() => View<Layout>("LogoAbsoluteLayout").IsVisible);
+    }
+
+    /// <summary>Taps the logo shown, which removes it.</summary>
+    public static void RemoveLogo()
+    {
+        RunningApp.Tap(View<Image>("SelectedLogo"));
+        RunningApp.WaitFor(() => !View<Layout>("LogoAbsoluteLayout").IsVisible);
+    }
 }
