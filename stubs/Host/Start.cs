@@ -1,9 +1,11 @@
 // The start: does the host's part that Android and MAUI's platform layer do on a phone, and no
 // more. One UI thread with a dispatcher; MauiProgram.CreateMauiApp(); the App creates its window,
 // whose Created runs App.OnStart; the shell's page appears. Alerts and action sheets are printed
-// and answered with their first button (a test may answer otherwise through Answer).
+// and answered with their first button (a test may answer otherwise through Answer). Animation
+// frames run on the UI thread, as the platform's ticker runs them.
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Animations;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
 using Stubs;
@@ -99,13 +101,14 @@ public static class Start
         return Task.FromResult(Choose(args));
     }
 
-    /// <summary>The app's services, with the host's answers to alerts and action sheets.</summary>
+    /// <summary>The app's services, with the host's answers to alerts and action sheets and its animation ticker.</summary>
     sealed class HostServices(IServiceProvider services) : IServiceProvider, IKeyedServiceProvider
     {
         static readonly Func<Page, AlertArguments, Task<bool>> AlertAnswer = Alert;
         static readonly Func<Page, ActionSheetArguments, Task<string>> SheetAnswer = Sheet;
+        readonly IAnimationManager animations = new AnimationManager(new FrameTicker(Ui.CreateTimer()));
 
-        public object GetService(Type serviceType) => services.GetService(serviceType);
+        public object GetService(Type serviceType) => serviceType == typeof(IAnimationManager) ? animations : services.GetService(serviceType);
 
         public object GetKeyedService(Type serviceType, object serviceKey) =>
             serviceType == typeof(Func<Page, AlertArguments, Task<bool>>) ? AlertAnswer
@@ -114,6 +117,23 @@ public static class Start
 
         public object GetRequiredKeyedService(Type serviceType, object serviceKey) =>
             GetKeyedService(serviceType, serviceKey) ?? throw new InvalidOperationException($"No service {serviceType} under {serviceKey}");
+    }
+
+    /// <summary>The platform's frame ticker: each frame of the app's animations runs on the UI thread.</summary>
+    sealed class FrameTicker : Ticker
+    {
+        readonly IDispatcherTimer timer;
+
+        public FrameTicker(IDispatcherTimer timer)
+        {
+            this.timer = timer;
+            timer.Interval = TimeSpan.FromMilliseconds(1000 / MaxFps);
+            timer.Tick += (s, e) => Fire?.Invoke();
+        }
+
+        public override bool IsRunning => timer.IsRunning;
+        public override void Start() => timer.Start();
+        public override void Stop() => timer.Stop();
     }
 
     sealed class HostApplication(IServiceProvider services) : IPlatformApplication
