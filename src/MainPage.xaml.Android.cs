@@ -375,7 +375,7 @@ public partial class MainPage : ContentPage
                         QrCodeImage.IsVisible = false;
 
                         // The buttons and image stay disabled from here until a successful render;
-                        // on failure they are not turned back on in this method.
+                        // on failure only Generate is turned back on, so the user can try again.
                         var generationResult = await UpdateUsedGenTokensIfNeededAsync();
 
                         if (generationResult)
@@ -417,6 +417,7 @@ public partial class MainPage : ContentPage
                         else
                         {
                             loadingAnimationGrid.IsVisible = false;
+                            genButton.IsEnabled = true;
 
                             await GenerationFailedMessageAsync();
                         }
@@ -708,20 +709,17 @@ public partial class MainPage : ContentPage
                 {
                         // Create the elliptical border with rounded corners
 
-                        // Define background color with transparency for margins
+                        // The margin colour fills the canvas; the background is drawn only inside
+                        // the code's rounded rectangle below.
                         canvas.Clear(marginColor);
-
-
-                        // Draw the background
-                        paint.Color = backgroundColor;
-                        canvas.DrawRect(0, 0, imageWidth, imageHeight, paint); // Fill entire canvas with background color
 
 
                         // Shrinks the QR area so that the code plus a margin of marginFactor on
                         // each side fills the image. Example: 512 px with marginFactor 0.1 gives
-                        // 512 / 1.2 ≈ 427 px inside, starting at 51.2 px.
+                        // 512 / 1.2 ≈ 427 px inside, centred, so 42.5 px of margin on every side.
                         int innerWidth = (int)Math.Round(imageWidth / (1.0f + (2 * marginFactor)));
                         int innerHeight = (int)Math.Round(imageHeight / (1.0f + (2 * marginFactor)));
+                        var codeRect = SKRect.Create((imageWidth - innerWidth) / 2f, (imageHeight - innerHeight) / 2f, innerWidth, innerHeight);
 
                         // Create a shader from the bitmap to apply foreground color
                         using var foregroundPaint = new SKPaint { IsAntialias = true };
@@ -732,11 +730,11 @@ public partial class MainPage : ContentPage
 
                         // Define margins based on selection
                         using var roundedRectPath = new SKPath();
-                        roundedRectPath.AddRoundRect(new SKRoundRect(new SKRect(
-                            (float)(marginFactor * imageWidth),
-                            (float)(marginFactor * imageHeight),
-                            innerWidth + ((float)(marginFactor * imageWidth)),
-                            innerHeight + ((float)(marginFactor * imageHeight))), cornerRadius, cornerRadius));
+                        roundedRectPath.AddRoundRect(new SKRoundRect(codeRect, cornerRadius, cornerRadius));
+
+                        // Draw the background
+                        paint.Color = backgroundColor;
+                        canvas.DrawPath(roundedRectPath, paint);
 
                         // Clipping to the rounded rectangle trims the code's corners by
                         // cornerRadius; the clip stays active, so the logo below is also limited
@@ -744,13 +742,7 @@ public partial class MainPage : ContentPage
                         canvas.ClipPath(roundedRectPath,SKClipOperation.Intersect);
 
                         // Draw the QR code with proper margin and rounded corners
-                        canvas.DrawBitmap(qrBitmap,
-                            new SKRect(
-                                (float)(marginFactor * imageWidth),
-                                (float)(marginFactor * imageHeight),
-                                innerWidth + ((float)(marginFactor * imageWidth)),
-                                innerHeight + ((float)(marginFactor * imageHeight))),
-                            foregroundPaint);
+                        canvas.DrawBitmap(qrBitmap, codeRect, foregroundPaint);
                 }
 
                 else

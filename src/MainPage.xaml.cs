@@ -811,6 +811,7 @@ public partial class MainPage : ContentPage
                         else
                         {
                             loadingAnimationGrid.IsVisible = false;
+                            genButton.IsEnabled = true;
                             await GenerationFailedMessageAsync();
                         }
 

@@ -35,9 +35,9 @@ public class GenerateTests(RunningApp app)
 
         Pick("dataTypeImageButton", "Email");
         Set("email_recipientEditor", "bob@example.org");
-        Set("email_subjectEditor", "Hi there");
         Set("email_smsEditor", "A&B?");
-        Assert.Equal("mailto:bob@example.org?subject=Hi%20there&body=A%26B%3F", QrImage.Read(Generate()));
+        // The subject is optional: left untouched, it is empty.
+        Assert.Equal("mailto:bob@example.org?subject=&body=A%26B%3F", QrImage.Read(Generate()));
 
         Pick("dataTypeImageButton", "Website URL");
         Pick("httpButton", "http://");
@@ -71,6 +71,81 @@ public class GenerateTests(RunningApp app)
         {
             ChooseLanguage("usa_96.png");
         }
+    }
+
+    [Fact]
+    public void FrenchColourNamesDrawTheirColours()
+    {
+        app.NewDay();
+        ChooseLanguage("france_96.png");
+        try
+        {
+            Pick("dataTypeImageButton", "Texte Simple");
+            Set("simpleTextEntry", "kaki");
+            Pick("foregroundImageButton", "Kaki foncé");
+            Pick("backgroundImageButton", "Gris ardoise (US)");
+
+            var colours = QrImage.Colors(Generate()).Take(2);
+
+            Assert.Contains(new SKColor(0xBD, 0xB7, 0x6B), colours);
+            Assert.Contains(new SKColor(0x70, 0x80, 0x90), colours);
+        }
+        finally
+        {
+            ChooseLanguage("usa_96.png");
+            // With no content the picks below restore the colours without a redraw.
+            Set("simpleTextEntry", "");
+            Pick("foregroundImageButton", "Black");
+            Pick("backgroundImageButton", "White");
+        }
+    }
+
+    [Fact]
+    public void NormalMarginIsDrawnInTheMarginColourOnEverySide()
+    {
+        app.NewDay();
+        Pick("dataTypeImageButton", "Simple Text");
+        Set("simpleTextEntry", "framed");
+        RunningApp.Ui(() => View<CheckBox>("normalCheckBox").IsChecked = true);
+        Pick("marginColorImageButton", "Red");
+        Pick("backgroundImageButton", "Yellow");
+        RunningApp.Ui(() => View<Slider>("marginSlider").Value = 20);
+
+        var file = Generate();
+
+        Assert.Equal("framed", QrImage.Read(file));
+        using var code = SKBitmap.Decode(file);
+        int Red(int x, int y, int dx, int dy)
+        {
+            int n = 0;
+            while (code.GetPixel(x + n * dx, y + n * dy) == SKColors.Red)
+                n++;
+            return n;
+        }
+        int[] margins = { Red(0, code.Height / 2, 1, 0), Red(code.Width - 1, code.Height / 2, -1, 0), Red(code.Width / 2, 0, 0, 1), Red(code.Width / 2, code.Height - 1, 0, -1) };
+        Assert.True(margins.Min() > 0 && margins.Max() - margins.Min() <= 1, string.Join(", ", margins));
+        Assert.Contains(SKColors.Yellow, QrImage.Colors(file).Take(3));
+        RunningApp.Ui(() => View<Slider>("marginSlider").Value = 0);
+    }
+
+    [Fact]
+    public void AfterAFailedGenerationGenerateWorksOnceTheServerIsBack()
+    {
+        app.NewDay();
+        Pick("dataTypeImageButton", "Simple Text");
+        Set("simpleTextEntry", "retry");
+        Servers.StopDatabase();
+        try
+        {
+            RunningApp.Click(Main, "genButton");
+            RunningApp.WaitFor(() => RunningApp.Shown("[toast] Generation failed. Please check your internet connection or try later."), 60);
+        }
+        finally
+        {
+            Servers.Start();
+        }
+
+        Assert.Equal("retry", QrImage.Read(Generate()));
     }
 
     [Fact]

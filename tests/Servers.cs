@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using MySql.Data.MySqlClient;
 
 namespace QrXpress.Tests;
@@ -8,6 +9,18 @@ public static class Servers
     public static string Folder => Environment.GetEnvironmentVariable("QRXPRESS_SERVERS");
 
     public static void ServeVersion(string version) => File.WriteAllText(Path.Combine(Folder, "www", "version.txt"), version);
+
+    /// <summary>Stops the database server, so that the app cannot reach it.</summary>
+    public static void StopDatabase() => Run("mariadb-admin", $"--socket={Path.Combine(Folder, "mysql.sock")} shutdown");
+
+    /// <summary>Starts again what stubs/servers.sh starts and is not running.</summary>
+    public static void Start() => Run("bash", "-c \". ../../../../stubs/servers.sh\"");
+
+    static void Run(string file, string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(file, arguments) { WorkingDirectory = AppContext.BaseDirectory });
+        process.WaitForExit();
+    }
 
     public static void Execute(string sql, params (string Name, object Value)[] parameters)
     {
