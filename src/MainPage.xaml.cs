@@ -200,7 +200,9 @@ public partial class MainPage : ContentPage
         await usernameLabel.FadeTo(1, 1000);
 
         // Each appearance gets a fresh token source, and OnDisappearing cancels it. The animation
-        // is started without await, so OnAppearing goes on while the label loops.
+        // is started without await, so OnAppearing goes on while the label loops. A loop started
+        // after the page had already disappeared is stopped here, so that two never run at once.
+        _animationCancellationTokenSource?.Cancel();
         _animationCancellationTokenSource = new CancellationTokenSource();
         AnimateUsernameLabel(_animationCancellationTokenSource.Token);
 
