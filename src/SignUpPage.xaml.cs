@@ -357,6 +357,14 @@ public partial class SignUpPage : ContentPage {
 							
 							
 							if (!await EmailHelper.SendVerificationCode(email, verificationCode)) {
+								this.connectionAnimation.IsVisible = false;
+								this.userFrame.IsVisible = true;
+								this.mailFrame.IsVisible = true;
+								this.passFrame.IsVisible = true;
+								this.confirmed_passFrame.IsVisible = true;
+								this.rememberLayout.IsVisible = true;
+								this.saveButton.IsVisible = true;
+								this.suggestionLayout.IsVisible = true;
 								
 								if (App.AppLanguage == "en") {
 									await DisplayAlert("Error 🚫", "Failed to send verification email. Please try again.", "OK");
@@ -437,6 +445,14 @@ public partial class SignUpPage : ContentPage {
 			await SaveUserToDatabase(); // Procedure a suivre apres confirmation d'email.
 		}
 		else {
+			this.connectionAnimation.IsVisible = false;
+			this.userFrame.IsVisible = true;
+			this.mailFrame.IsVisible = true;
+			this.passFrame.IsVisible = true;
+			this.confirmed_passFrame.IsVisible = true;
+			this.rememberLayout.IsVisible = true;
+			this.saveButton.IsVisible = true;
+			this.suggestionLayout.IsVisible = true;
 			if (App.AppLanguage == "en") {
 				await DisplayAlert("Error 🚫", "Invalid verification code.", "OK");
 				return;

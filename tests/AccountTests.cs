@@ -74,7 +74,7 @@ public class AccountTests(RunningApp app)
     }
 
     [Fact]
-    public void SignUpRefusesAUsedAddressAMismatchAnEmptyFieldAndAWrongCode()
+    public void SignUpRefusesAUsedAddressAMismatchAnEmptyFieldAndAWrongCodeThenTakesTheRightOne()
     {
         const string email = "refused@example.org";
         Account("taken@example.org", "pw");
@@ -106,6 +106,11 @@ public class AccountTests(RunningApp app)
 
         RunningApp.WaitFor(() => RunningApp.Shown("[alert] Error 🚫 | Invalid verification code."));
         Assert.Empty(Servers.Query("SELECT email FROM users WHERE email = @e", ("@e", email)));
+        // The form comes back with its fields, and the mailed code of a second try is taken.
+        RunningApp.WaitFor(() => RunningApp.View<Entry>(signUp, "mail") is { IsVisible: true, Text: email } && RunningApp.View<Button>(signUp, "saveButton").IsVisible);
+        EnterCode(MailedCode(email, () => RunningApp.Click(signUp, "saveButton")));
+        RunningApp.WaitFor(() => RunningApp.Shown("[alert] Succès ✅ | Welcome to QrXpress dear Someone!"));
+        Assert.Single(Servers.Query("SELECT email FROM users WHERE email = @e", ("@e", email)));
         RunningApp.BackToMainPage();
     }
 
