@@ -908,8 +908,7 @@ public partial class ConnectionPage : ContentPage
         {
             try
             {
-                string email = pseudo.Text.Trim();
-
+                // The signed-in e-mail: the sign-in empties pseudo before the premium tiles show.
                 if (string.IsNullOrWhiteSpace(email))
                 {
                     Log.Info("No email provided. No update performed.");
@@ -982,7 +981,7 @@ public partial class ConnectionPage : ContentPage
         WHERE email = @email", connection, transaction);
 
                 command.Parameters.AddWithValue("@transactionDate", transactionDate);
-                command.Parameters.AddWithValue("@email", pseudo.Text.Trim());
+                command.Parameters.AddWithValue("@email", email);
 
                 int rowsAffected = await command.ExecuteNonQueryAsync();
                 Log.Info($"'users' table updated: {rowsAffected} row(s) affected.");

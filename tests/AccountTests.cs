@@ -195,6 +195,35 @@ public class AccountTests(RunningApp app)
         RunningApp.BackToMainPage();
     }
 
+    [Fact]
+    public void SignedInThePremiumTilesCreditTheUserOnTheServer()
+    {
+        const string email = "tiles@example.org";
+        Account(email, "pw", beneficiary: 1);
+        using var signOut = app.SigningOut();
+        using var forget = new PremiumTests.Forget();
+        var page = OpenSignIn();
+        EnterCode(MailedCode(email, () => SignInWith(page, email, "pw", remember: false)));
+        RunningApp.WaitFor(() => RunningApp.View<Grid>(page, "premiumGrid").IsVisible);
+        int mark = RunningApp.Mark();
+
+        RunningApp.Tap(RunningApp.View<Frame>(page, "premiumFrame_1"));
+        RunningApp.WaitFor(() => RunningApp.ShownSince(mark, "[toast] Operation failed. Please try again.") != null);
+        PremiumTests.Store.Pay("save_token");
+        RunningApp.Tap(RunningApp.View<Frame>(page, "premiumFrame_1"));
+
+        RunningApp.WaitFor(() => View<Label>("saveTokenLabel").Text == "1" && Convert.ToInt32(PremiumTests.Remote(email)[0]) == 1);
+        Assert.Equal(1, app.LocalUser().save_tokens);
+        Assert.Equal(0, RunningApp.Local(db => db.GetPendingTransactionsAsync(RunningApp.DeviceId)).save_tokens);
+        PremiumTests.Store.Pay("subscription_premium");
+        RunningApp.Tap(RunningApp.View<Frame>(page, "premiumFrame_2"));
+
+        RunningApp.WaitFor(() => Convert.ToInt32(PremiumTests.Remote(email)[1]) == 1);
+        var remote = PremiumTests.Remote(email);
+        Assert.Equal(1, Convert.ToInt32(remote[0]));
+        Assert.Equal(((DateTime)remote[2]).AddMonths(1), (DateTime)remote[3]);
+    }
+
     /// <summary>What MainPage greets with at the next start, once its counters are shown.</summary>
     static string NextStartGreeting()
     {

@@ -8,9 +8,9 @@ using static OnMainPage;
 [Collection("app")]
 public class PremiumTests(RunningApp app)
 {
-    static InAppBillingImplementation Store => (InAppBillingImplementation)CrossInAppBilling.Current;
+    public static InAppBillingImplementation Store => (InAppBillingImplementation)CrossInAppBilling.Current;
 
-    static object[] Remote(string email) =>
+    public static object[] Remote(string email) =>
         Servers.Query("SELECT save_tokens, paid, sub_date, sub_end FROM users WHERE email = @e", ("@e", email)).Single();
 
     static PremiumPopup OpenPremium()
@@ -115,24 +115,6 @@ public class PremiumTests(RunningApp app)
     }
 
     [Fact]
-    public void TheSignInTilesSellTheSameSaveToken()
-    {
-        const string email = "tile@example.org";
-        app.SignIn(email, saveTokens: 0);
-        using var signOut = app.SigningOut();
-        RunningApp.Ui(() => Shell.Current.Navigation.PushAsync(new ConnectionPage(RunningApp.Db)));
-        RunningApp.WaitFor(() => Shell.Current.CurrentPage is ConnectionPage);
-        var page = (ConnectionPage)RunningApp.Ui(() => Shell.Current.CurrentPage);
-        RunningApp.Ui(() => RunningApp.View<Entry>(page, "pseudo").Text = email);
-        Store.Pay("save_token");
-
-        RunningApp.Tap(RunningApp.View<Frame>(page, "premiumFrame_1"));
-
-        RunningApp.WaitFor(() => RunningApp.Shown("[toast] Save tokens updated successfully!"));
-        Assert.Equal(1, Convert.ToInt32(Remote(email)[0]));
-    }
-
-    [Fact]
     public void InfoShowsTheTokensAndGoldDaysOfTheSignedInUser()
     {
         app.SignIn("info@example.org", saveTokens: 4);
@@ -171,7 +153,7 @@ public class PremiumTests(RunningApp app)
         Assert.Equal(1, app.RemoteUsedTokens());
     }
 
-    sealed class Forget : IDisposable
+    public sealed class Forget : IDisposable
     {
         public void Dispose() => Store.ClearPurchases();
     }

@@ -69,11 +69,9 @@ public sealed class RunningApp : IDisposable
     {
         if (Ui(() => Shell.Current.CurrentPage is MainPage && Shell.Current.Navigation.ModalStack.Count == 0))
             return;
-        int mark;
-        lock (Phone.Shown)
-            mark = Phone.Shown.Count;
+        int mark = Mark();
         Ui(() => Shell.Current.Navigation.PopToRootAsync());
-        WaitFor(() => { lock (Phone.Shown) return Phone.Shown.Skip(mark).Any(l => l == "[screen] MainPage.connectionLabel: Data syncing..."); });
+        WaitFor(() => ShownSince(mark, "[screen] MainPage.connectionLabel: Data syncing...") != null);
         WaitFor(() => !Main.FindByName<Layout>("connectionLayout").IsVisible);
     }
 
@@ -141,6 +139,20 @@ public sealed class RunningApp : IDisposable
     {
         WaitFor(() => Popup.OpenPopups.OfType<T>().Any());
         return Ui(() => Popup.OpenPopups.OfType<T>().Last());
+    }
+
+    /// <summary>How many lines the screen has shown so far.</summary>
+    public static int Mark()
+    {
+        lock (Phone.Shown)
+            return Phone.Shown.Count;
+    }
+
+    /// <summary>The first line shown since the mark that starts with this text, or null.</summary>
+    public static string ShownSince(int mark, string start)
+    {
+        lock (Phone.Shown)
+            return Phone.Shown.Skip(mark).FirstOrDefault(l => l.StartsWith(start));
     }
 
     public static bool Shown(string line)
