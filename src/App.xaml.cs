@@ -158,11 +158,12 @@ namespace QrXpress
         {
             UserSession.Instance.LoadSession();
 
-            // Clear wipes every preference, not just login data, so AppLanguage is also erased and
-            // the next launch re-derives it from the device culture.
+            // Clear wipes every preference, not just login data, so the language choice is written
+            // back at once and the next launch keeps it.
             if (!Preferences.Get("RememberMe", false))
             {
                 Preferences.Clear();
+                Preferences.Set("AppLanguage", AppLanguage);
                 WeakReferenceMessenger.Default.Send(new LogStatusChangedMessage(false));
             }
         }

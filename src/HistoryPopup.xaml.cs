@@ -59,6 +59,25 @@ public partial class HistoryPopup : Popup
                 // was shown.
                 ImageFiles.Remove(item);
             }
+            else if (action == "Export")
+            {
+                try
+                {
+                    // Share takes a file, so the gallery image is copied into the cache first.
+                    var context = Android.App.Application.Context;
+                    Android.Net.Uri contenturl = Android.Net.Uri.Parse(((UriImageSource)item.ImageSource).Uri.ToString());
+                    string filePath = Path.Combine(FileSystem.CacheDirectory, item.FileName);
+                    using (var input = context.ContentResolver.OpenInputStream(contenturl))
+                    using (var output = File.Create(filePath))
+                        await input.CopyToAsync(output);
+
+                    await Share.RequestAsync(new ShareFileRequest { Title = "Share QR Code", File = new ShareFile(filePath) });
+                }
+                catch (Exception ex)
+                {
+                    await Application.Current.MainPage.DisplayAlert("Error", ex.Message, "OK");
+                }
+            }
         });
         Application.Current.MainPage.ShowPopup(ulePopup);
 

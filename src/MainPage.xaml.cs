@@ -102,6 +102,12 @@ public partial class MainPage : ContentPage
         _connectionString = Git.GetCoString();
         colorMap = GetAllMauiColors();
 
+        WeakReferenceMessenger.Default.Register<ThemeChangedMessage>(this, (r, message) =>
+        {
+            currentTheme = message.Value;
+            InitializeThemeSwitch();
+        });
+
         SetLanguageUI();
     }
 

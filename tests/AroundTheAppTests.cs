@@ -1,5 +1,4 @@
 using CommunityToolkit.Maui.Views;
-using CommunityToolkit.Mvvm.Messaging;
 
 namespace QrXpress.Tests;
 
@@ -71,21 +70,34 @@ public class AroundTheAppTests(RunningApp app)
     }
 
     [Fact]
-    public void TheThemeRowSwitchesLightAndDarkAndTellsThePages()
+    public void TheChosenLanguageStaysAcrossRestarts()
     {
-        AppTheme told = AppTheme.Unspecified;
-        WeakReferenceMessenger.Default.Register<ThemeChangedMessage>(this, (r, m) => told = m.Value);
+        ChooseLanguage("france_96.png");
+        try
+        {
+            for (int start = 0; start < 3; start++)
+                Assert.Contains("[screen] MainPage.usernameLabel: Vous n'êtes pas connecté.", StartTests.RunUntil(Stubs.Phone.Root, "MainPage.genTokenLabel: "));
+        }
+        finally
+        {
+            ChooseLanguage("usa_96.png");
+        }
+    }
+
+    [Fact]
+    public void TheThemeRowSwitchesLightAndDarkAndMainPageFollows()
+    {
+        string Arrow() => (View<ImageButton>("dataTypeImageButton").Source as FileImageSource)?.File;
         RunningApp.Ui(() => Application.Current.UserAppTheme = AppTheme.Light);
 
         RunningApp.Tap(View<Border>("accountFrame"));
         var account = RunningApp.OpenPopup<AccountPopup>();
         RunningApp.Tap(RunningApp.View<Image>(account, "themeImage"));
-        RunningApp.WaitFor(() => Application.Current.UserAppTheme == AppTheme.Dark && told == AppTheme.Dark);
+        RunningApp.WaitFor(() => Application.Current.UserAppTheme == AppTheme.Dark && Arrow() == "keyboard_arrow_down_light.svg");
         RunningApp.Tap(RunningApp.View<Image>(account, "themeImage"));
 
-        RunningApp.WaitFor(() => Application.Current.UserAppTheme == AppTheme.Light && told == AppTheme.Light);
+        RunningApp.WaitFor(() => Application.Current.UserAppTheme == AppTheme.Light && Arrow() == "keyboard_arrow_down.svg");
         RunningApp.Ui(() => account.Close());
-        WeakReferenceMessenger.Default.Unregister<ThemeChangedMessage>(this);
     }
 
     [Fact]

@@ -111,6 +111,36 @@ public class SaveTests(RunningApp app)
     }
 
     [Fact]
+    public void HistoryExportSharesTheSavedImage()
+    {
+        app.SignIn("exporter@example.org", saveTokens: 1);
+        try
+        {
+            GenerateText("export me");
+            Save("[alert] Success 😎");
+            RunningApp.Tap(View<Border>("accountFrame"));
+            var account = RunningApp.OpenPopup<AccountPopup>();
+            RunningApp.Tap(RunningApp.View<Image>(account, "historyImage"));
+            var history = RunningApp.OpenPopup<HistoryPopup>();
+            RunningApp.WaitFor(() => history.ImageFiles.Count > 0);
+            int mark = RunningApp.Mark();
+
+            RunningApp.Ui(() => history.ShowPopupCommand.Execute(history.ImageFiles[0]));
+            var menu = RunningApp.OpenPopup<DotMenuPopup>();
+            RunningApp.Ui(() => ((IButtonController)menu.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Export")).SendClicked());
+
+            string shared = null;
+            RunningApp.WaitFor(() => (shared = RunningApp.ShownSince(mark, "[share] ")) != null);
+            Assert.Equal("export me", QrImage.Read(shared["[share] ".Length..]));
+            RunningApp.Ui(() => history.Close());
+        }
+        finally
+        {
+            app.SignOut();
+        }
+    }
+
+    [Fact]
     public void HistoryListsTheSavedCodesNewestFirstAndOpensOne()
     {
         app.SignIn("history@example.org", saveTokens: 2);

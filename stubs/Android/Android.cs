@@ -194,6 +194,15 @@ namespace Android.Content
             }
         }
 
+        public Stream OpenInputStream(Uri uri)
+        {
+            lock (Gate)
+            {
+                var row = Find(Rows(), uri) ?? throw new FileNotFoundException(uri.ToString());
+                return File.OpenRead(FileOf(row));
+            }
+        }
+
         /// <summary>The selection may be "column LIKE ?" (SQL LIKE with % and _); the order "column [ASC|DESC]".</summary>
         public ICursor Query(Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder)
         {
