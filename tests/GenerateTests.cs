@@ -137,6 +137,7 @@ public class GenerateTests(RunningApp app)
         Servers.StopDatabase();
         try
         {
+            WaitForTheCounters();
             RunningApp.Click(Main, "genButton");
             RunningApp.WaitFor(() => RunningApp.Shown("[toast] Generation failed. Please check your internet connection or try later."), 60);
         }

@@ -25,12 +25,15 @@ public static class OnMainPage
     {
         var image = View<Image>("QrCodeImage");
         RunningApp.Ui(() => image.Source = null);
-        // Generation waits while the page syncs or reloads its counters, as a user would.
-        RunningApp.WaitFor(() => View<Label>("genTokenLabel").IsVisible && View<Label>("connectionLabel").Text != "Data syncing...");
+        WaitForTheCounters();
         action();
         RunningApp.WaitFor(() => image.IsVisible && image.Source is FileImageSource && View<Button>("genButton").IsEnabled);
         return RunningApp.Ui(() => ((FileImageSource)image.Source).File);
     }
+
+    /// <summary>Generation waits while the page syncs or reloads its counters, as a user would.</summary>
+    public static void WaitForTheCounters() =>
+        RunningApp.WaitFor(() => View<Label>("genTokenLabel").IsVisible && View<Label>("connectionLabel").Text != "Data syncing...");
 
     public static string Generate() => Shows(() => RunningApp.Click(Main, "genButton"));
 

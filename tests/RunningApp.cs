@@ -64,7 +64,10 @@ public sealed class RunningApp : IDisposable
         public void Dispose() => action();
     }
 
-    /// <summary>Goes back to MainPage and waits for what its reappearing starts (the data sync) to end.</summary>
+    /// <summary>
+    /// Goes back to MainPage and waits for what its reappearing starts to end: the data sync, then
+    /// the connection state it shows once its label has faded in, and the counters reloaded after it.
+    /// </summary>
     public static void BackToMainPage()
     {
         if (Ui(() => Shell.Current.CurrentPage is MainPage && Shell.Current.Navigation.ModalStack.Count == 0))
@@ -73,6 +76,7 @@ public sealed class RunningApp : IDisposable
         Ui(() => Shell.Current.Navigation.PopToRootAsync());
         WaitFor(() => ShownSince(mark, "[screen] MainPage.connectionLabel: Data syncing...") != null);
         WaitFor(() => !Main.FindByName<Layout>("connectionLayout").IsVisible);
+        WaitFor(() => ShownAt(mark, "[screen] MainPage.connectionLabel: Connected") is var at and >= 0 && ShownAt(at, "[screen] MainPage.genTokenLabel: ") >= 0);
     }
 
     public void SignOut()
@@ -148,11 +152,18 @@ public sealed class RunningApp : IDisposable
             return Phone.Shown.Count;
     }
 
+    /// <summary>Where the first line shown since the mark that starts with this text stands, or -1.</summary>
+    public static int ShownAt(int mark, string start)
+    {
+        lock (Phone.Shown)
+            return Phone.Shown.FindIndex(mark, l => l.StartsWith(start));
+    }
+
     /// <summary>The first line shown since the mark that starts with this text, or null.</summary>
     public static string ShownSince(int mark, string start)
     {
         lock (Phone.Shown)
-            return Phone.Shown.Skip(mark).FirstOrDefault(l => l.StartsWith(start));
+            return ShownAt(mark, start) is var at and >= 0 ? Phone.Shown[at] : null;
     }
 
     public static bool Shown(string line)

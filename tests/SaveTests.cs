@@ -25,6 +25,14 @@ public class SaveTests(RunningApp app)
         RunningApp.WaitFor(() => RunningApp.Shown(expected) && View<Button>("genButton").IsEnabled);
     }
 
+    static HistoryPopup OpenHistory()
+    {
+        RunningApp.Tap(View<Border>("accountFrame"));
+        var account = RunningApp.OpenPopup<AccountPopup>();
+        RunningApp.Tap(RunningApp.View<Image>(account, "historyImage"));
+        return RunningApp.OpenPopup<HistoryPopup>();
+    }
+
     static int RemoteSaveTokens(string email) => Convert.ToInt32(Servers.Query("SELECT save_tokens FROM users WHERE email = @e", ("@e", email))[0][0]);
 
     [Fact]
@@ -118,10 +126,7 @@ public class SaveTests(RunningApp app)
         {
             GenerateText("export me");
             Save("[alert] Success 😎");
-            RunningApp.Tap(View<Border>("accountFrame"));
-            var account = RunningApp.OpenPopup<AccountPopup>();
-            RunningApp.Tap(RunningApp.View<Image>(account, "historyImage"));
-            var history = RunningApp.OpenPopup<HistoryPopup>();
+            var history = OpenHistory();
             RunningApp.WaitFor(() => history.ImageFiles.Count > 0);
             int mark = RunningApp.Mark();
 
@@ -152,10 +157,7 @@ public class SaveTests(RunningApp app)
             Save("[alert] Success 😎");
             var newest = GalleryFiles().Select(Path.GetFileName).OrderByDescending(n => n).Take(2).ToList();
 
-            RunningApp.Tap(View<Border>("accountFrame"));
-            var account = RunningApp.OpenPopup<AccountPopup>();
-            RunningApp.Tap(RunningApp.View<Image>(account, "historyImage"));
-            var history = RunningApp.OpenPopup<HistoryPopup>();
+            var history = OpenHistory();
             RunningApp.WaitFor(() => history.ImageFiles.Count >= 2);
 
             Assert.Equal(newest, RunningApp.Ui(() => history.ImageFiles.Take(2).Select(f => f.FileName).ToList()));
