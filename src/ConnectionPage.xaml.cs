@@ -270,6 +270,7 @@ public partial class ConnectionPage : ContentPage
         string query = "SELECT username FROM users WHERE email = @email AND password = @password";
 
         int attempt = 0;
+        bool codeSent = false;
         while (attempt < 3)
         {
             try
@@ -303,6 +304,7 @@ public partial class ConnectionPage : ContentPage
                                     await DisplayAlert($"{hint} 🚫", message, "OK");
                                     return;
                                 }
+                                codeSent = true;
                                 await ShowVerificationPopup(email);
                             }
                             else
@@ -323,7 +325,8 @@ public partial class ConnectionPage : ContentPage
             catch (Exception ex)
             {
                 Log.Info($"Login attempt {++attempt} failed: {ex.Message}");
-                if (attempt >= 3)
+                // Once a code was mailed, a failure is not retried, so no second code or popup follows.
+                if (attempt >= 3 || codeSent)
                 {
                     message = App.AppLanguage == "fr"
                         ? "Une erreur s'est produite lors de la connexion. Veuillez réessayer."
@@ -332,6 +335,7 @@ public partial class ConnectionPage : ContentPage
                     connectionAnimation.IsVisible = false;
                     MainThread.BeginInvokeOnMainThread(FailingRefresh);
                     await DisplayAlert($"{hint} 🚫", message, "OK");
+                    break;
                 }
                 await Task.Delay(3000);
             }
@@ -419,7 +423,7 @@ public partial class ConnectionPage : ContentPage
         }
 
         email = pseudo.Text.Trim();
-        string password = pass.Text;
+        string password = pass.Text.Trim();
         using (var connection = new MySqlConnection(_connectionString))
         {
             await connection.OpenAsync();
@@ -509,10 +513,13 @@ public partial class ConnectionPage : ContentPage
                         connectionAnimation.Source = anim;
                         connectionAnimation.RepeatCount = 0;
 
-                        connectionAnimation.AnimationCompleted += (s, e) =>
+                        EventHandler onStarShown = null;
+                        onStarShown = (s, e) =>
                         {
                             if (connectionAnimation.RepeatCount == 0)
                             {
+                                // Removed once run, so a later sign-in on this page adds the only one.
+                                connectionAnimation.AnimationCompleted -= onStarShown;
                                 connectionAnimation.IsVisible = false;
                                 nothingWidget_1.IsVisible = true;
                                 nothingWidget_2.IsVisible = true;
@@ -544,6 +551,7 @@ public partial class ConnectionPage : ContentPage
                                 }
                             }
                         };
+                        connectionAnimation.AnimationCompleted += onStarShown;
                     }
                     else
                     {
@@ -871,14 +879,17 @@ public partial class ConnectionPage : ContentPage
                         {
                             updateUsersOfflineCommand.Parameters.AddWithValue("@Id", id);
                             updateUsersOfflineRowsAffected = await updateUsersOfflineCommand.ExecuteNonQueryAsync();
-                            Log.Info($"'users' table update: {updateUsersRowsAffected} row(s) affected.");
+                            Log.Info($"'users_offline' table update: {updateUsersOfflineRowsAffected} row(s) affected.");
                         }
 
-                        // Commit the transaction if all updates succeeded.
-                        await transaction.CommitAsync();
-                        Log.Info("Transaction committed. Update logic completed.");
-
+                        // Commit the transaction only if all updates succeeded; else it is rolled back.
                         bool isSuccess = updateUsersRowsAffected > 0 && updateUsersOfflineRowsAffected > 0;
+                        if (isSuccess)
+                        {
+                            await transaction.CommitAsync();
+                            Log.Info("Transaction committed. Update logic completed.");
+                        }
+
                         Log.Info("Update result: " + (isSuccess ? "Success" : "No rows affected"));
 
                         return isSuccess;

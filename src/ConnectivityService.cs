@@ -22,9 +22,6 @@ public class ConnectivityService
     {
         // Initialize the timer with an initially infinite interval (-1)
         _timer = new System.Threading.Timer(CheckBackendStatus, null, Timeout.Infinite, Timeout.Infinite);
-
-        // Subscribe to connectivity changes using MAUI's built-in event
-        Connectivity.ConnectivityChanged += OnConnectivityChanged;
     }
 
     // Start monitoring the backend connection
@@ -35,6 +32,9 @@ public class ConnectivityService
 
         _isMonitoring = true;
         Log.Info("ConnectivityService started");
+
+        // Subscribe to connectivity changes using MAUI's built-in event; Stop unsubscribes.
+        Connectivity.ConnectivityChanged += OnConnectivityChanged;
 
         // Verify the initial network state
         UpdateNetworkState(Connectivity.NetworkAccess);

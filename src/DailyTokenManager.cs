@@ -153,6 +153,8 @@ public sealed class DailyTokenManager
 
         await _dbService.Create(new LastResetDate { date = today });
 
+        // Read again, so that what changed since the start is not written back over.
+        user = await _dbService.GetInfoAsync(id);
         if (user != null)
         {
             user.used_gen_tokens = 0;

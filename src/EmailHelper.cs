@@ -12,10 +12,10 @@ namespace QrXpress
             string pass = Internal.Assets.Loader.Git.GetFString();
             try
             {
-                MailMessage message = new MailMessage();
+                using MailMessage message = new MailMessage();
                 // The host string gets an "smtp." prefix, so the loaded value must not already
                 // carry it.
-                SmtpClient smtp = new SmtpClient("smtp." + host);
+                using SmtpClient smtp = new SmtpClient("smtp." + host);
                 message.From = new MailAddress(mail, "QrXpress");
                 message.To.Add(email);
                 message.Subject = "Your Verification Code";

@@ -49,15 +49,13 @@ public partial class HistoryPopup : Popup
                     var context = Android.App.Application.Context;
                     Android.Net.Uri contenturl = Android.Net.Uri.Parse(item.ImageSource is UriImageSource uriSource ? uriSource.Uri.ToString() : item.ImageSource.ToString());
                     context.ContentResolver.Delete(contenturl, null, null);
+                    // The item leaves the list only once its image is deleted.
+                    ImageFiles.Remove(item);
                 }
                 catch (Exception ex)
                 {
                     await Application.Current.MainPage.DisplayAlert("Error", ex.Message, "OK");
                 }
-                
-                // The item is removed from the list even when the delete threw and the error alert
-                // was shown.
-                ImageFiles.Remove(item);
             }
             else if (action == "Export")
             {

@@ -18,10 +18,10 @@ public class LocalDbService
         // Initialize the SQLite database connection and create the tables if they don't exist.
         _connection = new SQLiteAsyncConnection(Path.Combine(FileSystem.AppDataDirectory, DB_NAME), true);
         // CreateTableAsync adds missing tables and columns and leaves existing rows in place, so
-        // it can run on every start.
-        _connection.CreateTableAsync<OfflineUser>();
-        _connection.CreateTableAsync<LastResetDate>();
-        _connection.CreateTableAsync<PendingTransactions>();
+        // it can run on every start. Each is waited for, so no query runs before its table exists.
+        _connection.CreateTableAsync<OfflineUser>().Wait();
+        _connection.CreateTableAsync<LastResetDate>().Wait();
+        _connection.CreateTableAsync<PendingTransactions>().Wait();
     }
 
     // Get the current user's offlineuser table.

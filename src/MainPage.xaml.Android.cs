@@ -823,7 +823,7 @@ public partial class MainPage : ContentPage
 
                     // Apply EXIF orientation correction
 
-                    var orientedLogoBitmap = ApplyExifOrientation(logoPath, originalLogo);
+                    using var orientedLogoBitmap = ApplyExifOrientation(logoPath, originalLogo);
 
 
                     int logoWidth = orientedLogoBitmap.Width;
@@ -962,6 +962,7 @@ public partial class MainPage : ContentPage
                 canvas.Translate(source.Height, 0);
                 canvas.RotateDegrees(90);
                 canvas.Scale(1, -1);
+                canvas.Translate(0, -source.Height);
                 break;
             case 6: // Rotate 90° CW
                 canvas.Translate(source.Height, 0);

@@ -409,7 +409,7 @@ public partial class MainPage : ContentPage
                 await usernameLabel.FadeTo(1, 500);
             }
         }
-        catch (TaskCanceledException)
+        catch (OperationCanceledException)
         {
         }
     }
@@ -2933,7 +2933,9 @@ public partial class MainPage : ContentPage
             marginColorImageButton_2.IsEnabled = true;
         }
 
-        if (gradientCheckBox.IsChecked)
+        // Only the gradient box's own change shows the popup; the nested change of the normal box
+        // that it causes does not show it a second time.
+        if (sender == gradientCheckBox && gradientCheckBox.IsChecked)
         {
             var items = App.AppLanguage == "en"
                 ? new List<string>(3)
@@ -3029,9 +3031,9 @@ public partial class MainPage : ContentPage
     {
         var horizontalOffset1 = 30; // Left label translation
 
-        var maxTranslation = marginSlider.Width - horizontalOffset1;
+        var maxTranslation = cornerSlider.Width - horizontalOffset1;
 
-        var normalized = e.NewValue / marginSlider.Maximum;
+        var normalized = e.NewValue / cornerSlider.Maximum;
         // Calculate translation based on slider value
         var translation = normalized * maxTranslation;
         // Show the slider value in the above label
@@ -3571,7 +3573,7 @@ public partial class MainPage : ContentPage
         int qrImageHeight = pixelData.Height;
 
         // Determine the upscaling factor
-        int UPSCALE_FACTOR = 4;
+        int UPSCALE_FACTOR = upscaleFactor;
 
         // Upscale the matrix dimensions
         int upscaledWidth = qrImageWidth * UPSCALE_FACTOR;
@@ -3984,7 +3986,7 @@ public partial class MainPage : ContentPage
                         connection, transaction);
 
                     userCommand
-                        .Parameters.AddWithValue("@pendingDate", DateTime.Now);
+                        .Parameters.AddWithValue("@pendingDate", pendingTransactionDate);
                     userCommand
                         .Parameters.AddWithValue("@Email", email);
 
@@ -4003,7 +4005,7 @@ public partial class MainPage : ContentPage
                         connection, transaction);
 
                     linkedEmailCommand
-                        .Parameters.AddWithValue("@pendingDate", DateTime.Now);
+                        .Parameters.AddWithValue("@pendingDate", pendingTransactionDate);
                     linkedEmailCommand
                         .Parameters.AddWithValue("@LinkedEmail", linkedEmail);
 
@@ -4021,7 +4023,7 @@ public partial class MainPage : ContentPage
                         connection, transaction);
 
                     ultimateCommand
-                        .Parameters.AddWithValue("@pendingDate", DateTime.Now);
+                        .Parameters.AddWithValue("@pendingDate", pendingTransactionDate);
                     ultimateCommand
                         .Parameters.AddWithValue("@UltimateId", this.id); // stored ID at login
 
@@ -4038,7 +4040,7 @@ public partial class MainPage : ContentPage
             catch (Exception ex)
             {
                 Log.Info($"Attempt {attempt} failed: {ex.Message}");
-                if (attempt >= 3)
+                if (attempt >= 15)
                 {
                     Log.Info("Max retry attempts reached. Returning false.");
                     return false;

@@ -259,7 +259,9 @@ public partial class SecurityPage : ContentPage
         }
         else
         {
-            string checkQuery = "SELECT COUNT(*) FROM users WHERE email = @email";
+            if (email == null) await InitializeOfflineElementsAsync();
+
+            string checkQuery = "SELECT COUNT(*) FROM users WHERE email = @email AND password = @password";
 
 			string updateQuery = string.IsNullOrWhiteSpace(username) ? "UPDATE users SET password = @password WHERE email = @email"
 			                                                         : "UPDATE users SET username = @username, password = @password WHERE email = @email";
@@ -290,6 +292,7 @@ public partial class SecurityPage : ContentPage
                         using (MySqlCommand checkCommand = new MySqlCommand(checkQuery, connection))
                         {
                             checkCommand.Parameters.AddWithValue("@email", email);
+                            checkCommand.Parameters.AddWithValue("@password", password);
 
                             int count = Convert.ToInt32(await checkCommand.ExecuteScalarAsync());
 
@@ -370,6 +373,18 @@ public partial class SecurityPage : ContentPage
                     await ShowFailureMessageAsync();
                     break;
                 }
+            }
+
+            if (!success)
+            {
+                connectionAnimation.IsVisible = false;
+
+                passFrame.IsVisible = true;
+                newPassFrame.IsVisible = true;
+                confirmed_passFrame.IsVisible = true;
+                infoLabel.IsVisible = true;
+                userFrame.IsVisible = true;
+                changeButton.IsVisible = true;
             }
         }
 

@@ -265,7 +265,7 @@ public partial class SignUpPage : ContentPage {
 		string checkQuery = "SELECT COUNT(*) FROM users WHERE email = @email"; // checkQuery is formed to check the existing email.
 		
 		// On verifie si tous les champs sont renseignes
-		if (string.IsNullOrWhiteSpace(pseudo) || string.IsNullOrWhiteSpace(pass)) {
+		if (string.IsNullOrWhiteSpace(pseudo) || string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(pass)) {
 			this.connectionAnimation.IsVisible = false;
 			this.userFrame.IsVisible = true;
 			this.mailFrame.IsVisible = true;
@@ -391,6 +391,17 @@ public partial class SignUpPage : ContentPage {
 					await ShowFailureMessageAsync();
 					break;
 				}
+			}
+			// The form comes back after any failure, so the user can try again.
+			if (!success) {
+				this.connectionAnimation.IsVisible = false;
+				this.userFrame.IsVisible = true;
+				this.mailFrame.IsVisible = true;
+				this.passFrame.IsVisible = true;
+				this.confirmed_passFrame.IsVisible = true;
+				this.rememberLayout.IsVisible = true;
+				this.saveButton.IsVisible = true;
+				this.suggestionLayout.IsVisible = true;
 			}
 		}
 	}	
@@ -561,6 +572,17 @@ public partial class SignUpPage : ContentPage {
 				break;
 			}
 		}
+		// The form comes back with the user's entries when the account could not be saved.
+		if (!success) {
+			this.connectionAnimation.IsVisible = false;
+			this.userFrame.IsVisible = true;
+			this.mailFrame.IsVisible = true;
+			this.passFrame.IsVisible = true;
+			this.confirmed_passFrame.IsVisible = true;
+			this.rememberLayout.IsVisible = true;
+			this.saveButton.IsVisible = true;
+			this.suggestionLayout.IsVisible = true;
+		}
 	}
 	
 	private void TapGestureRecognizer_Tapped_2(object sender, TappedEventArgs e)
@@ -594,7 +616,7 @@ public partial class SignUpPage : ContentPage {
 	
 	private async void pass_TextChanged(object sender, TextChangedEventArgs e)
 	{
-	    if(string.IsNullOrWhiteSpace(this.pass.Text) && string.IsNullOrWhiteSpace(this.pass.Text)) {
+	    if(string.IsNullOrWhiteSpace(this.pass.Text) && string.IsNullOrWhiteSpace(this.pass_confirmed.Text)) {
 			this.isAlertShown = false;
 			return;
 		}

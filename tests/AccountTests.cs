@@ -51,6 +51,14 @@ public class AccountTests(RunningApp app)
         RunningApp.Tap(RunningApp.View<Image>(account, row));
     }
 
+    static void FillSignUp(SignUpPage signUp, string user, string mail, string pass, string confirmation) => RunningApp.Ui(() =>
+    {
+        RunningApp.View<Entry>(signUp, "pseudo").Text = user;
+        RunningApp.View<Entry>(signUp, "mail").Text = mail;
+        RunningApp.View<Entry>(signUp, "pass").Text = pass;
+        RunningApp.View<Entry>(signUp, "pass_confirmed").Text = confirmation;
+    });
+
     [Fact]
     public void SignUpMailsACodeThenInsertsTheUserAndLinksTheDevice()
     {
@@ -58,13 +66,7 @@ public class AccountTests(RunningApp app)
         Servers.Execute("DELETE FROM users WHERE email = @e", ("@e", email));
         OpenAccountRow("accountImage");
         var signUp = OnTop<SignUpPage>();
-        RunningApp.Ui(() =>
-        {
-            RunningApp.View<Entry>(signUp, "pseudo").Text = "Newcomer";
-            RunningApp.View<Entry>(signUp, "mail").Text = email;
-            RunningApp.View<Entry>(signUp, "pass").Text = "s3cret";
-            RunningApp.View<Entry>(signUp, "pass_confirmed").Text = "s3cret";
-        });
+        FillSignUp(signUp, "Newcomer", email, "s3cret", "s3cret");
         EnterCode(MailedCode(email, () => RunningApp.Click(signUp, "saveButton")));
 
         OnTop<ConnectionPage>();
@@ -74,33 +76,29 @@ public class AccountTests(RunningApp app)
     }
 
     [Fact]
-    public void SignUpRefusesAUsedAddressAMismatchAnEmptyFieldAndAWrongCodeThenTakesTheRightOne()
+    public void SignUpRefusesAUsedAddressAMismatchAnEmptyFieldAnUnsentMailAndAWrongCodeThenTakesTheRightOne()
     {
         const string email = "refused@example.org";
         Account("taken@example.org", "pw");
         Servers.Execute("DELETE FROM users WHERE email = @e", ("@e", email));
         OpenAccountRow("accountImage");
         var signUp = OnTop<SignUpPage>();
-        void Fill(string user, string mail, string pass, string confirmation) => RunningApp.Ui(() =>
-        {
-            RunningApp.View<Entry>(signUp, "pseudo").Text = user;
-            RunningApp.View<Entry>(signUp, "mail").Text = mail;
-            RunningApp.View<Entry>(signUp, "pass").Text = pass;
-            RunningApp.View<Entry>(signUp, "pass_confirmed").Text = confirmation;
-        });
         void Submit(string user, string mail, string pass, string confirmation, string told)
         {
             RunningApp.WaitFor(() => RunningApp.View<Button>(signUp, "saveButton").IsVisible);
-            Fill(user, mail, pass, confirmation);
+            FillSignUp(signUp, user, mail, pass, confirmation);
+            int mark = RunningApp.Mark();
             RunningApp.Click(signUp, "saveButton");
-            RunningApp.WaitFor(() => RunningApp.Shown(told));
+            RunningApp.WaitFor(() => RunningApp.ShownSince(mark, told) != null);
         }
 
         Submit("", email, "pw", "pw", "[alert] Warning ❌ | Please fill in all fields.");
+        Submit("Someone", "", "pw", "pw", "[alert] Warning ❌ | Please fill in all fields.");
+        Submit("Someone", "no address", "pw", "pw", "[alert] Error 🚫 | Failed to send verification email.");
         Submit("Someone", email, "pw", "other", "[alert] Warning ❌ | Password must be strictly identical");
         Submit("Someone", "taken@example.org", "pw", "pw", "[alert] Failure ⛔ | We are sorry but this particular address is already used.");
         RunningApp.WaitFor(() => RunningApp.View<Button>(signUp, "saveButton").IsVisible);
-        Fill("Someone", email, "pw", "pw");
+        FillSignUp(signUp, "Someone", email, "pw", "pw");
         string code = MailedCode(email, () => RunningApp.Click(signUp, "saveButton"));
         EnterCode(code == "123456" ? "654321" : "123456");
 
@@ -111,6 +109,35 @@ public class AccountTests(RunningApp app)
         EnterCode(MailedCode(email, () => RunningApp.Click(signUp, "saveButton")));
         RunningApp.WaitFor(() => RunningApp.Shown("[alert] Succès ✅ | Welcome to QrXpress dear Someone!"));
         Assert.Single(Servers.Query("SELECT email FROM users WHERE email = @e", ("@e", email)));
+        RunningApp.BackToMainPage();
+    }
+
+    [Fact]
+    public void SignUpWithTheServerDownGivesTheFormBackBeforeAndAfterTheCode()
+    {
+        const string email = "unsaved@example.org";
+        Servers.Execute("DELETE FROM users WHERE email = @e", ("@e", email));
+        OpenAccountRow("accountImage");
+        var signUp = OnTop<SignUpPage>();
+        FillSignUp(signUp, "Unsaved", email, "pw", "pw");
+        string code = MailedCode(email, () => RunningApp.Click(signUp, "saveButton"));
+        Servers.StopDatabase();
+        try
+        {
+            void FormComesBack(int mark) => RunningApp.WaitFor(() => RunningApp.ShownSince(mark, "[toast] Operation failed. Please try later.") != null
+                && RunningApp.View<Button>(signUp, "saveButton").IsVisible && RunningApp.View<Entry>(signUp, "mail") is { IsVisible: true, Text: email }, 60);
+            int mark = RunningApp.Mark();
+            EnterCode(code);
+            FormComesBack(mark);
+            mark = RunningApp.Mark();
+            RunningApp.Click(signUp, "saveButton");
+            FormComesBack(mark);
+        }
+        finally
+        {
+            Servers.Start();
+        }
+        Assert.Empty(Servers.Query("SELECT email FROM users WHERE email = @e", ("@e", email)));
         RunningApp.BackToMainPage();
     }
 
@@ -291,6 +318,12 @@ public class AccountTests(RunningApp app)
         RunningApp.Click(page, "changeButton");
         RunningApp.WaitFor(() => RunningApp.Shown("[alert] Warning ❌ | Password must be strictly identical")
             && RunningApp.View<Entry>(page, "newPass").Text == "" && RunningApp.View<Button>(page, "changeButton").IsVisible);
+        // A wrong current password changes nothing, and the form comes back.
+        Fill("Renamed", "wrong", "new", "new");
+        int mark = RunningApp.Mark();
+        RunningApp.Click(page, "changeButton");
+        RunningApp.WaitFor(() => RunningApp.ShownSince(mark, "[alert] Error 🚫 | User not found!") != null && RunningApp.View<Button>(page, "changeButton").IsVisible);
+        Assert.Equal(new object[] { "Member", "old" }, Servers.Query("SELECT username, password FROM users WHERE email = @e", ("@e", email)).Single());
         Fill("Renamed", "old", "new", "new");
         RunningApp.Click(page, "changeButton");
 

@@ -160,6 +160,7 @@ public class GenerateTests(RunningApp app)
         RunningApp.Ui(() => View<Slider>("marginSlider").Value = 20);
         RunningApp.Ui(() => View<CheckBox>("gradientCheckBox").IsChecked = true);
         var popup = RunningApp.OpenPopup<DataPopup>();
+        Assert.Single(RunningApp.Ui(() => Popup.OpenPopups.OfType<DataPopup>().ToList()));
         RunningApp.Ui(() => RunningApp.View<CollectionView>(popup, "DataCollectionView").SelectedItem = "Radial");
         string logo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "logo.png");
         using (var bitmap = new SKBitmap(64, 64))

@@ -138,6 +138,10 @@ public class PremiumTests(RunningApp app)
     public void ANewServerDateResetsTheUsedTokensOnceForThatDate()
     {
         app.NewDay(used: 2);
+        // A save token got since the start stays through the reset.
+        var user = app.LocalUser();
+        user.save_tokens = 1;
+        RunningApp.Save(user);
         foreach (var date in RunningApp.Local(db => db.GetLastResetDateAsync()) is string old ? new[] { old } : Array.Empty<string>())
             RunningApp.Local(async db => { await db.Delete(new LastResetDate { date = date }); return 0; });
         RunningApp.Local(async db => { await db.Create(new LastResetDate { date = "a day before" }); return 0; });
@@ -151,6 +155,10 @@ public class PremiumTests(RunningApp app)
         RunningApp.Ui(() => { Main.SendDisappearing(); Main.SendAppearing(); });
         RunningApp.WaitFor(() => View<Label>("genTokenLabel").Text == "1/3");
         Assert.Equal(1, app.RemoteUsedTokens());
+        Assert.Equal(1, app.LocalUser().save_tokens);
+        user = app.LocalUser();
+        user.save_tokens = 0;
+        RunningApp.Save(user);
     }
 
     public sealed class Forget : IDisposable

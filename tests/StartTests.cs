@@ -56,3 +56,27 @@ public class StartTests
         Assert.Equal(new[] { "#QR1" }, local.Table<OfflineUser>().Select(u => u.id));
     }
 }
+
+[Collection("app")]
+public class LocalDatabaseTests
+{
+    [Fact]
+    public void ANewPhonesDatabaseAnswersAQueryMadeAtOnce()
+    {
+        string root = Stubs.Phone.Root;
+        // The UI thread waits, so that the running app does not reach the phone while it is swapped.
+        string id = RunningApp.Ui(() =>
+        {
+            Stubs.Phone.Root = Directory.CreateTempSubdirectory("qrxpress-new-phone-").FullName;
+            try
+            {
+                return Task.Run(() => new LocalDbService().GetOfflineUserIdAsync()).GetAwaiter().GetResult();
+            }
+            finally
+            {
+                Stubs.Phone.Root = root;
+            }
+        });
+        Assert.Null(id);
+    }
+}
