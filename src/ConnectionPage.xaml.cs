@@ -147,7 +147,7 @@ public partial class ConnectionPage : ContentPage
         await ToastHelper.ShowToastAsync(a_dire, 14, true);
     }
 
-    private async Task ShowConnectionSucceedbAsync()
+    private async Task ShowConnectionSucceededAsync()
     {
         message = App.AppLanguage == "en" ? "Connection succeeded!" : "Connexion réussie !";
         await ShowToastMessageAsync(message);
@@ -460,12 +460,12 @@ public partial class ConnectionPage : ContentPage
                         margin.Left = -20;
                         margin.Right = -20;
 
-                        await ShowConnectionSucceedbAsync();
+                        await ShowConnectionSucceededAsync();
 
                         if (beneficiary == 0)
                         {
-                            var hasPendingTransaction = await IsGivingGiftAsync();
-                            if (hasPendingTransaction == false)
+                            var isGiftGiven = await IsGivingGiftAsync();
+                            if (!isGiftGiven)
                             {
                                 if (pending != null)
                                 {
@@ -714,11 +714,11 @@ public partial class ConnectionPage : ContentPage
         Log.Info("DeleteGeneratedId() triggered.");
 
         const int maxRetries = 3;
-        const int commandTimeoutSeconds = 7;
+        const int connectionTimeoutSeconds = 7;
 
         int rowsAffected = -1;
 
-        var computedTimeoutString = $"{_connectionString};Connection Timeout={commandTimeoutSeconds}";
+        var computedTimeoutString = $"{_connectionString};Connection Timeout={connectionTimeoutSeconds}";
 
         for (int attempt = 1; attempt <= maxRetries; attempt++)
         {
@@ -775,11 +775,11 @@ public partial class ConnectionPage : ContentPage
     private async Task<bool> IsEmailsTheSame(string email)
     {
         const int maxRetries = 3;
-        const int commandTimeoutSeconds = 7;    
+        const int connectionTimeoutSeconds = 7;    
 
         var connectionBuilder = new MySqlConnectionStringBuilder(_connectionString)
             {
-                ConnectionTimeout = (uint)commandTimeoutSeconds
+                ConnectionTimeout = connectionTimeoutSeconds
             };
 
         // The counter advances only in the catch, so a successful open and query ends the loop by
@@ -851,7 +851,7 @@ public partial class ConnectionPage : ContentPage
         {
             try
             {
-                string connectionString = $"{_connectionString};Connection Timeout={7}";
+                string connectionString = $"{_connectionString};Connection Timeout=7";
                 await using (var connection = new MySqlConnection(connectionString))
                 {
                     await connection.OpenAsync();
@@ -948,9 +948,9 @@ public partial class ConnectionPage : ContentPage
                             await transaction.CommitAsync();
                             Log.Info("Transaction committed. Update logic completed.");
 
-                            bool rowsAffected = usersTableRowsAffected > 0;
-                            Log.Info("Update result: " + (rowsAffected ? "Success" : "No rows affected"));
-                            return rowsAffected;
+                            bool success = usersTableRowsAffected > 0;
+                            Log.Info("Update result: " + (success ? "Success" : "No rows affected"));
+                            return success;
                         }
                     }
                 }
@@ -1118,9 +1118,6 @@ public partial class ConnectionPage : ContentPage
     {
         Page next = new SignUpPage();
         await Navigation.PushAsync(next);
-    }
-    void rememberCheckBox_CheckedChanged_Unused(System.Object sender, Microsoft.Maui.Controls.CheckedChangedEventArgs e)
-    {
     }
 
     #region Layout
@@ -1374,9 +1371,9 @@ public partial class ConnectionPage : ContentPage
         premiumFrame_1.SetAppThemeColor(VisualElement.BackgroundColorProperty, Color.FromArgb("#343434"), Colors.White);
         Grid.SetRow(premiumFrame_1, 0);
         Grid.SetColumn(premiumFrame_1, 0);
-        var closePremiumTap = new TapGestureRecognizer();
-        closePremiumTap.Tapped += TapGestureRecognizer_Tapped_4;
-        premiumFrame_1.GestureRecognizers.Add(closePremiumTap);
+        var saveTokenTap = new TapGestureRecognizer();
+        saveTokenTap.Tapped += TapGestureRecognizer_Tapped_4;
+        premiumFrame_1.GestureRecognizers.Add(saveTokenTap);
 
         var premiumContent_1 = new Grid
         {
@@ -1441,9 +1438,9 @@ public partial class ConnectionPage : ContentPage
         };
         Grid.SetRow(premiumFrame_2, 0);
         Grid.SetColumn(premiumFrame_2, 1);
-        var termsTap = new TapGestureRecognizer();
-        termsTap.Tapped += TapGestureRecognizer_Tapped_5;
-        premiumFrame_2.GestureRecognizers.Add(termsTap);
+        var subscriptionTap = new TapGestureRecognizer();
+        subscriptionTap.Tapped += TapGestureRecognizer_Tapped_5;
+        premiumFrame_2.GestureRecognizers.Add(subscriptionTap);
 
         var premiumContent_2 = new Grid
         {
