@@ -16,7 +16,7 @@ namespace QrXpress;
 
 public partial class AccountPopup : Popup
 {
-    private CancellationTokenSource _cancellationToken;
+    private CancellationTokenSource _toastCancellationTokenSource;
     private ConnectivityStatus _status;
     private readonly LocalDbService _dbService;
 
@@ -124,22 +124,20 @@ public partial class AccountPopup : Popup
     // --- Toast: ---
     private async Task ShowToastMessageAsync(string a_dire)
     {
-        _cancellationToken?.Cancel();
-        _cancellationToken?.Dispose();
-        _cancellationToken = new CancellationTokenSource();
-        var token = _cancellationToken.Token;
+        _toastCancellationTokenSource?.Cancel();
+        _toastCancellationTokenSource?.Dispose();
+        _toastCancellationTokenSource = new CancellationTokenSource();
 
-        await ToastHelper.ShowToastAsync(a_dire, 14, true, token);
+        await ToastHelper.ShowToastAsync(a_dire, 14, true, _toastCancellationTokenSource.Token);
     }
 
     private async Task ShowShortToastMessageAsync(string a_dire)
     {
-        _cancellationToken?.Cancel();
-        _cancellationToken?.Dispose();
-        _cancellationToken = new CancellationTokenSource();
-        var token = _cancellationToken.Token;
+        _toastCancellationTokenSource?.Cancel();
+        _toastCancellationTokenSource?.Dispose();
+        _toastCancellationTokenSource = new CancellationTokenSource();
 
-        await ToastHelper.ShowToastAsync(a_dire, 14, false, token);
+        await ToastHelper.ShowToastAsync(a_dire, 14, false, _toastCancellationTokenSource.Token);
     }
 
     private async Task ShowNoInternetMessageAsync()
@@ -289,18 +287,16 @@ public partial class AccountPopup : Popup
             CanBeDismissedByTappingOutsideOfPopup = false
         };
 
-        var result = await Application.Current.MainPage.ShowPopupAsync(premiumPopup);
+        await Application.Current.MainPage.ShowPopupAsync(premiumPopup);
     }
 
     private async void TapGestureRecognizer_Tapped_2(object sender, TappedEventArgs e)
     {
         await CloseAsync();
 
-        var HistoryPopup = new HistoryPopup
-        {
-        };
+        var historyPopup = new HistoryPopup();
 
-        await Application.Current.MainPage.ShowPopupAsync(HistoryPopup);
+        await Application.Current.MainPage.ShowPopupAsync(historyPopup);
     }
 
     private async void TapGestureRecognizer_Tapped_3(object sender, TappedEventArgs e)
@@ -497,7 +493,7 @@ public partial class AccountPopup : Popup
             CanBeDismissedByTappingOutsideOfPopup = true
         };
 
-        var result = await Application.Current.MainPage.ShowPopupAsync(lostMyPhonePopup);
+        await Application.Current.MainPage.ShowPopupAsync(lostMyPhonePopup);
     }
 
     public async Task<Timestamp> RetrieveJoinDateAsync()

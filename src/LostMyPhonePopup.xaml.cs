@@ -10,7 +10,7 @@ public partial class LostMyPhonePopup : Popup
 {
 	private ConnectivityStatus _status;
 	private string message;
-	private CancellationTokenSource _cancellationToken;
+	private CancellationTokenSource _toastCancellationTokenSource;
     private readonly Timestamp _created_at;
     private readonly string _id;
     
@@ -91,14 +91,13 @@ public partial class LostMyPhonePopup : Popup
     // Toasts ///////////////////////////////////////////////////
     private async Task ShowToastMessageAsync(string a_dire)
     {
-        // Cancel and dispose the previous token before making a new one, so a second toast cuts
-        // the first short instead of stacking.
-        _cancellationToken?.Cancel();
-        _cancellationToken?.Dispose();
-        _cancellationToken = new CancellationTokenSource();
-        var token = _cancellationToken.Token;
+        // Cancel and dispose the previous token source before making a new one, so a second
+        // toast cuts the first short instead of stacking.
+        _toastCancellationTokenSource?.Cancel();
+        _toastCancellationTokenSource?.Dispose();
+        _toastCancellationTokenSource = new CancellationTokenSource();
 
-        await ToastHelper.ShowToastAsync(a_dire, fontSize: 14, isLong: true, cancellationToken: token);
+        await ToastHelper.ShowToastAsync(a_dire, fontSize: 14, isLong: true, cancellationToken: _toastCancellationTokenSource.Token);
     }
 
     private async Task ShowNoInternetMessageAsync()
@@ -121,7 +120,7 @@ public partial class LostMyPhonePopup : Popup
             return;
         }
         
-        var git = Git.GetSString();
+        var supportEmail = Git.GetSString();
         
         string subject = App.AppLanguage == "en" ? 
             Uri.EscapeDataString("Old Account Request") :
@@ -146,7 +145,7 @@ public partial class LostMyPhonePopup : Popup
         // Launcher.OpenAsync is not awaited, so the popup closes at once and a failure to open a
         // mail app is not seen here; the subject and body were escaped above so spaces, newlines
         // and accents survive in the mailto query.
-        Launcher.OpenAsync($"mailto:{git}?subject={subject}&body={body}");
+        Launcher.OpenAsync($"mailto:{supportEmail}?subject={subject}&body={body}");
         
         await CloseAsync();
     }

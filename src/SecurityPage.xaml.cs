@@ -14,7 +14,7 @@ public partial class SecurityPage : ContentPage
     private readonly LocalDbService _dbService;
     private OfflineUser user;
     public AppTheme? currentTheme = Application.Current?.UserAppTheme;
-    private CancellationTokenSource? _cancellationToken;
+    private CancellationTokenSource? _toastCancellationTokenSource;
 	private string id;
 	private string email;
 	private string? message;
@@ -49,13 +49,12 @@ public partial class SecurityPage : ContentPage
 
     private async Task ShowToastMessageAsync(string a_dire)
     {
-        _cancellationToken?.Cancel();
-        _cancellationToken?.Dispose();
+        _toastCancellationTokenSource?.Cancel();
+        _toastCancellationTokenSource?.Dispose();
 
-        _cancellationToken = new CancellationTokenSource();
-        var token = _cancellationToken.Token;
+        _toastCancellationTokenSource = new CancellationTokenSource();
 
-        await ToastHelper.ShowToastAsync(a_dire, fontSize: 14, isLong: true, token);
+        await ToastHelper.ShowToastAsync(a_dire, fontSize: 14, isLong: true, _toastCancellationTokenSource.Token);
     }
 
     private async Task ShowFailureMessageAsync()
@@ -283,9 +282,7 @@ public partial class SecurityPage : ContentPage
                         ConnectionTimeout = 7
                     };
 
-                    string fullConnectionString = builder.ConnectionString;
-
-                    using (var connection = new MySqlConnection(fullConnectionString))
+                    using (var connection = new MySqlConnection(builder.ConnectionString))
                     {
                         await connection.OpenAsync();
 
@@ -307,14 +304,14 @@ public partial class SecurityPage : ContentPage
                             }
                         }
 
-                        using (MySqlCommand checkCommand = new MySqlCommand(updateQuery, connection))
+                        using (MySqlCommand updateCommand = new MySqlCommand(updateQuery, connection))
                         {
-                            checkCommand.Parameters.AddWithValue("@password", new_password);
-                            checkCommand.Parameters.AddWithValue("@email", email);
+                            updateCommand.Parameters.AddWithValue("@password", new_password);
+                            updateCommand.Parameters.AddWithValue("@email", email);
 
 							if (!string.IsNullOrWhiteSpace(username))
 							{
-								checkCommand.Parameters.AddWithValue("@username", username);
+								updateCommand.Parameters.AddWithValue("@username", username);
 							}
 
                             if (connection.State != ConnectionState.Open)
@@ -322,7 +319,7 @@ public partial class SecurityPage : ContentPage
                                 await connection.OpenAsync();
                             }
 
-                            int rowsAffected = await checkCommand.ExecuteNonQueryAsync();
+                            int rowsAffected = await updateCommand.ExecuteNonQueryAsync();
 
                             if (rowsAffected <= 0)
                             {

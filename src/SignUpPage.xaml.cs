@@ -26,7 +26,7 @@ public partial class SignUpPage : ContentPage {
 	private PendingTransactions? pending;
 	private readonly string _connectionString;
 	private readonly LocalDbService _dbService;
-	private System.Threading.CancellationTokenSource? _cancellationToken;
+	private System.Threading.CancellationTokenSource? _toastCancellationTokenSource;
 	private bool isVerified = false; // Status of email verification in Memory
 	private System.Timers.Timer verificationTimer;
 	private bool isBackPressedOnce = false;
@@ -122,13 +122,12 @@ public partial class SignUpPage : ContentPage {
 	/// </summary>
 	/// <param name="a_dire">Texte à afficher dans le toast.</param>
 	private async Task ShowToastMessageAsync(string a_dire) {
-		_cancellationToken?.Cancel();
-		_cancellationToken?.Dispose();
+		_toastCancellationTokenSource?.Cancel();
+		_toastCancellationTokenSource?.Dispose();
 		
-		_cancellationToken = new CancellationTokenSource();
-		var token = _cancellationToken.Token;
+		_toastCancellationTokenSource = new CancellationTokenSource();
 
-		await ToastHelper.ShowToastAsync(a_dire, 14, true, token);
+		await ToastHelper.ShowToastAsync(a_dire, 14, true, _toastCancellationTokenSource.Token);
 	}
 	
 	/// <summary>
@@ -218,8 +217,7 @@ public partial class SignUpPage : ContentPage {
                     await using (var cmd = new MySqlCommand(updateQuery, conn)) {
                         cmd.Parameters.AddWithValue("@Email", email);
                         cmd.Parameters.AddWithValue("@OfflineId", offlineId);
-						int result;
-                        result = await cmd.ExecuteNonQueryAsync();
+                        int result = await cmd.ExecuteNonQueryAsync();
                         Log.Info($"LinkOfflineUserToNormalUser: {result} row(s) affected."); 
                     }
                 }
@@ -259,7 +257,6 @@ public partial class SignUpPage : ContentPage {
 		var pseudo = this.pseudo.Text; // Username recuperation
 		var email = this.mail.Text;    // Mail recuperation
 		var pass = this.pass.Text;     // Password recuperation
-		var pass_confirmed = this.pass_confirmed.Text; // Password confirmation recuperation
 			
 		// Requête Sql
 		string checkQuery = "SELECT COUNT(*) FROM users WHERE email = @email"; // checkQuery is formed to check the existing email.
