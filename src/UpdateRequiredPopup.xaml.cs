@@ -98,7 +98,7 @@ public partial class UpdateRequiredPopup : Popup
             user = await _dbService.GetInfoAsync(id);
             beneficiary = user.beneficiary;
 
-            Log.Info($"Id: {id}", "C:\\Users\\Tommy Code\\source\\repos\\QrXpress\\UpdateRequiredPopup.xaml.cs", 77);
+            Log.Info($"Id: {id}");
 
             return true;
         }
@@ -148,7 +148,7 @@ public partial class UpdateRequiredPopup : Popup
 
 
             remoteVersion = await GetRemoteVersionAsync();
-            Log.Info($"Remote version: {remoteVersion}", "C:\\Users\\Tommy Code\\source\\repos\\QrXpress\\UpdateRequiredPopup.xaml.cs", 104);
+            Log.Info($"Remote version: {remoteVersion}");
 
             currentVersion = AppInfo.Current.VersionString;
 
@@ -211,7 +211,7 @@ public partial class UpdateRequiredPopup : Popup
 
     public async Task<string> GetRemoteVersionAsync()
     {
-        string mv = "https://" + Internal.Assets.Loader.Git.GetMvString() + ".txt";
+        string versionFileUrl = "https://" + Internal.Assets.Loader.Git.GetMvString() + ".txt";
 
         // Essayez la requête plusieurs fois
         for (int attempt = 1; attempt <= 3; attempt++)
@@ -221,12 +221,12 @@ public partial class UpdateRequiredPopup : Popup
                 // Returns the trimmed body, so a trailing newline in the text file does not break
                 // the comparison with the local version.
                 using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(7) };
-                var responseString = await httpClient.GetStringAsync(mv);
+                var responseString = await httpClient.GetStringAsync(versionFileUrl);
                 return responseString.Trim(); // Retourne la version récupérée
             }
             catch (Exception ex)
             {
-                Log.Info($"Attempt {attempt} failed (RemoteVersion): {ex.Message}", "C:\\Users\\Tommy Code\\source\\repos\\QrXpress\\UpdateRequiredPopup.xaml.cs", 181);
+                Log.Info($"Attempt {attempt} failed (RemoteVersion): {ex.Message}");
                 if (attempt == 3)
                 {
                     return null; // Échec après 3 tentatives
