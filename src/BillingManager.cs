@@ -91,9 +91,9 @@ namespace QrXpress
                 {
                     // Finaliser l'achat
                     var acknowledged = await billing.FinalizePurchaseAsync(new[] { purchase.TransactionIdentifier });
-                    // An empty result gives a default tuple whose Item2 is false, so this returns
+                    // An empty result gives a default tuple whose Success is false, so this returns
                     // false rather than throwing.
-                    if (acknowledged.FirstOrDefault().Item2)
+                    if (acknowledged.FirstOrDefault().Success)
                     {
                         return true; // Renvoi vrai si l'achat a réussi
                     }
@@ -153,7 +153,7 @@ namespace QrXpress
                             Log.Info("Acknowledging purchase...");
                             var ack = await billing.FinalizePurchaseAsync(new[] { purchase.TransactionIdentifier });
 
-                            bool success = ack.FirstOrDefault().Item2;
+                            bool success = ack.FirstOrDefault().Success;
                             Log.Info($"Acknowledgement result: {success}");
                         }
                         // Returns true whether or not acknowledgement succeeded.
