@@ -75,8 +75,7 @@ public partial class InfoPopup : Popup
     private async void TapGestureRecognizer_Tapped(object sender, TappedEventArgs e)
     {
 
-        var popup = this;
-        await popup.CloseAsync();
+        await CloseAsync();
     }
 
     public async Task UpdateTokenLabels()

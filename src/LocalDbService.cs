@@ -114,8 +114,8 @@ public class LocalDbService
     public async Task<string> GetLastResetDateAsync()
     {
         // Assumes a single reset row; returns null when none has been saved yet.
-        var user = await _connection.Table<LastResetDate>().FirstOrDefaultAsync();
-        return user?.date;
+        var lastResetDate = await _connection.Table<LastResetDate>().FirstOrDefaultAsync();
+        return lastResetDate?.date;
     }
 
     // Insert a new last reset information table into the database.
@@ -145,31 +145,31 @@ public class LocalDbService
     // Get the pending transaction's used gen tokens.
     public async Task<int> GetPendingUsedGenTokensAsync()
     {
-        var user = await _connection.Table<PendingTransactions>().FirstOrDefaultAsync();
+        var pending = await _connection.Table<PendingTransactions>().FirstOrDefaultAsync();
         // These pending getters read the first row without a null check, so they expect a pending
         // transaction to exist; on an empty table the member access throws.
-        return user.used_gen_tokens;
+        return pending.used_gen_tokens;
     }
 
     // Get the pending transaction's save tokens.
     public async Task<int> GetPendingSaveTokensAsync()
     {
-        var user = await _connection.Table<PendingTransactions>().FirstOrDefaultAsync();
-        return user.save_tokens;
+        var pending = await _connection.Table<PendingTransactions>().FirstOrDefaultAsync();
+        return pending.save_tokens;
     }
 
     // Get the pending transaction's subscription date.
     public async Task<DateTime> GetPendingSubscriptionAsync()
     {
-        var user = await _connection.Table<PendingTransactions>().FirstOrDefaultAsync();
-        return user.transaction_date;
+        var pending = await _connection.Table<PendingTransactions>().FirstOrDefaultAsync();
+        return pending.transaction_date;
     }
 
     // Get the pending transaction's email.
     public async Task<string> GetPendingEmailAsync()
     {
-        var user = await _connection.Table<PendingTransactions>().FirstOrDefaultAsync();
-        return user.linked_email;
+        var pending = await _connection.Table<PendingTransactions>().FirstOrDefaultAsync();
+        return pending.linked_email;
     }
 
     // Insert a new information table into the database.

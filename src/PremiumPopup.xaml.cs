@@ -19,7 +19,7 @@ public partial class PremiumPopup : Popup
     private string id, email, message;
     private IInAppBilling billing;
     private readonly string _connectionString;
-    private CancellationTokenSource _cancellationToken;
+    private CancellationTokenSource _toastCancellationTokenSource;
 
     private ConnectivityStatus _status;
     private OfflineUser user;
@@ -115,11 +115,11 @@ public partial class PremiumPopup : Popup
     }
     private async Task ShowToastMessageAsync(string a_dire)
     {
-        _cancellationToken?.Cancel();
-        _cancellationToken?.Dispose();
+        _toastCancellationTokenSource?.Cancel();
+        _toastCancellationTokenSource?.Dispose();
 
-        _cancellationToken = new CancellationTokenSource(); CancellationToken cancellationToken = _cancellationToken.Token;
-        await ToastHelper.ShowToastAsync(a_dire, 14, true, cancellationToken);
+        _toastCancellationTokenSource = new CancellationTokenSource();
+        await ToastHelper.ShowToastAsync(a_dire, 14, true, _toastCancellationTokenSource.Token);
     }
     private async Task ShowFailureMessageAsync()
     {
