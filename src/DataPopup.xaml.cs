@@ -9,13 +9,13 @@ public partial class DataPopup : Popup {
     /// Null means a pick only closes the popup; no value is returned to the caller.
     /// </summary>
     private readonly Action<string>? _onSelected;
-    public DataPopup(List<string> data, Action<string>? onSelected, bool title, string width) {
+    public DataPopup(List<string> data, Action<string>? onSelected, bool showTitle, string width) {
         InitializeComponent();
 
         DataCollectionView.ItemsSource = data;
         _onSelected = onSelected;
 
-        titleLabel.IsVisible = title;
+        titleLabel.IsVisible = showTitle;
         if (string.IsNullOrWhiteSpace(width)) {
             DataPopupGrid.WidthRequest = 340;
         } else {

@@ -34,13 +34,13 @@ public partial class HistoryPopup : Popup
 
     private async void OnImageTapped(ThumbnailModel image)
     {
-        var ulePopup = new FullscreenImagePopup(image.ImageSource);
-        Application.Current.MainPage.ShowPopup(ulePopup);
+        var fullscreenPopup = new FullscreenImagePopup(image.ImageSource);
+        Application.Current.MainPage.ShowPopup(fullscreenPopup);
     }
 
     private void OnShowPopup(ThumbnailModel image)
     {
-        var ulePopup = new DotMenuPopup(image, async (item, action) => 
+        var menuPopup = new DotMenuPopup(image, async (item, action) => 
         {
             if (action == "Delete")
             {
@@ -77,7 +77,7 @@ public partial class HistoryPopup : Popup
                 }
             }
         });
-        Application.Current.MainPage.ShowPopup(ulePopup);
+        Application.Current.MainPage.ShowPopup(menuPopup);
 
     }
 
