@@ -42,14 +42,11 @@ public partial class MainPage : ContentPage
     {
         // Cancelling the previous token lets a new toast replace one that is still showing,
         // instead of piling up behind it.
-        _cancellationToken?.Cancel();
-        _cancellationToken?.Dispose();
-        _cancellationToken = new CancellationTokenSource();
+        _toastCancellationTokenSource?.Cancel();
+        _toastCancellationTokenSource?.Dispose();
+        _toastCancellationTokenSource = new CancellationTokenSource();
 
-        var cancellationToken = _cancellationToken.Token;
-
-
-        await ToastHelper.ShowToastAsync(a_dire, 14, true, cancellationToken);
+        await ToastHelper.ShowToastAsync(a_dire, 14, true, _toastCancellationTokenSource.Token);
     }
 
     async Task ShowDailyLimitReachedMessageAsync()
@@ -330,8 +327,7 @@ public partial class MainPage : ContentPage
         // the value is 0, which means no margin.
         double marginFactor = value / 200;
 
-        _ = float.TryParse(cornerValueLabel.Text, out float cornerValue);
-        float cornerFactor = cornerValue;
+        _ = float.TryParse(cornerValueLabel.Text, out float cornerFactor);
 
         ErrorCorrectionLevel errorCorrectionLevel;
 

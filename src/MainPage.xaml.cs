@@ -91,7 +91,7 @@ public partial class MainPage : ContentPage
     private float current_cornerFactor;
     private ErrorCorrectionLevel current_correctionLevel;
     private AppTheme? currentTheme = Application.Current?.UserAppTheme;
-    private CancellationTokenSource _cancellationToken, _animationCancellationTokenSource, _updatingCancellationTokenSource;
+    private CancellationTokenSource _toastCancellationTokenSource, _animationCancellationTokenSource, _updatingCancellationTokenSource;
 
     public MainPage()
     {
@@ -896,7 +896,7 @@ public partial class MainPage : ContentPage
         QrCodeImage.IsVisible = false;
         loadingAnimationGrid.IsVisible = true;
 
-        bool tokenLabelsAreEqual = saveTokenLabel.Text.Trim() == "0";
+        bool hasNoSaveToken = saveTokenLabel.Text.Trim() == "0";
 
         if (string.IsNullOrWhiteSpace(UserSession.Instance.Email))
         {
@@ -911,7 +911,7 @@ public partial class MainPage : ContentPage
             MainThread.BeginInvokeOnMainThread(SaveOperationFinish);
             return;
         }
-        else if (tokenLabelsAreEqual)
+        else if (hasNoSaveToken)
         {
             message = App.AppLanguage == "en" ?
                     "You have no save token." :
@@ -1299,7 +1299,7 @@ public partial class MainPage : ContentPage
          {
              // "White" is only an initial value. Every path that goes on to render overwrites
              // it, and an unmatched French name returns before it is used.
-             var selectedItem1 = "White";
+             var selectedKey = "White";
              if (App.AppLanguage == "fr")
              {
                  // FirstOrDefault on a dictionary yields a default pair with a null Key when
@@ -1309,7 +1309,7 @@ public partial class MainPage : ContentPage
                  var selectedKeyValuePair = App.ColorTranslations.FirstOrDefault(x => string.Equals(x.Value.Trim(), selectedItem.Trim(), StringComparison.CurrentCultureIgnoreCase));
                  if (!string.IsNullOrEmpty(selectedKeyValuePair.Key))
                  {
-                     selectedItem1 = selectedKeyValuePair.Key;
+                     selectedKey = selectedKeyValuePair.Key;
                  }
                  else
                  {
@@ -1321,32 +1321,32 @@ public partial class MainPage : ContentPage
              {
                  // The English colour key is stored trimmed. The entry below still shows the
                  // text exactly as picked.
-                 selectedItem1 = selectedItem.Trim();
+                 selectedKey = selectedItem.Trim();
              }
              // Update UI and variables
              ((Entry)FindByName("foregroundEntry")).Text = selectedItem;
              // The field must be set before the colour lookups below, because they read
              // foregroundColorName rather than the local value.
-             foregroundColorName = selectedItem1;
+             foregroundColorName = selectedKey;
 
              // Calculate colors
-             SKColor code, back, fadeStart, fadeColorDatas, fadeMargin;
+             SKColor code, back, gradientEndColor, marginColor, gradientStartColor;
              bool gradient;
              GradientType type;
 
              gradient = gradientCheckBox.IsChecked;
 
-             // With a gradient, the two margin colours become the gradient's end and start and
-             // the data fill is transparent. Without one, the margin colour fills the data
-             // area and both fade colours are transparent.
+             // With a gradient, the two margin colours become the gradient's start and end and
+             // the margin colour is transparent. Without one, the margin colour fills the
+             // margin and both gradient colours are transparent.
              if (gradient)
              {
                  // Code colors for the gradient
                  code = colorMap.ContainsKey(foregroundColorName) ? colorMap[foregroundColorName] : SKColors.Black;
                  back = colorMap.ContainsKey(backgroundColorName) ? colorMap[backgroundColorName] : SKColors.White;
-                 fadeColorDatas = SKColors.Transparent;
-                 fadeMargin = colorMap.ContainsKey(marginColorName) ? colorMap[marginColorName] : SKColors.White;
-                 fadeStart = colorMap.ContainsKey(marginColorName_2) ? colorMap[marginColorName_2] : SKColors.White;
+                 marginColor = SKColors.Transparent;
+                 gradientStartColor = colorMap.ContainsKey(marginColorName) ? colorMap[marginColorName] : SKColors.White;
+                 gradientEndColor = colorMap.ContainsKey(marginColorName_2) ? colorMap[marginColorName_2] : SKColors.White;
 
                  // Determine gradient type
                  if (!string.IsNullOrEmpty(marginOptionLabel.Text))
@@ -1381,9 +1381,9 @@ public partial class MainPage : ContentPage
                  // Solid colors when gradient is disabled
                  code = colorMap.ContainsKey(foregroundColorName) ? colorMap[foregroundColorName] : SKColors.Black;
                  back = colorMap.ContainsKey(backgroundColorName) ? colorMap[backgroundColorName] : SKColors.White;
-                 fadeColorDatas = colorMap.ContainsKey(marginColorName) ? colorMap[marginColorName] : SKColors.White;
-                 fadeStart = SKColors.Transparent;
-                 fadeMargin = SKColors.Transparent;
+                 marginColor = colorMap.ContainsKey(marginColorName) ? colorMap[marginColorName] : SKColors.White;
+                 gradientEndColor = SKColors.Transparent;
+                 gradientStartColor = SKColors.Transparent;
                  type = GradientType.None;
              }
 
@@ -1443,9 +1443,8 @@ public partial class MainPage : ContentPage
              double marginProportion = marginProportions / 200;
 
              // Calculate corner radius
-             float.TryParse(cornerValueLabel.Text, out float cornerRadiuss);
              // Text that does not parse leaves a radius of 0.
-             float cornerRadius = cornerRadiuss;
+             float.TryParse(cornerValueLabel.Text, out float cornerRadius);
 
              // Process error correction level
              ZXing.QrCode.Internal.ErrorCorrectionLevel error;
@@ -1491,7 +1490,7 @@ public partial class MainPage : ContentPage
                      _isSaved = false;
                  }
 
-                 await IsGenerateAsync(data, code, back, fadeColorDatas, gradient, fadeMargin, fadeStart, type, marginProportion, error, cornerRadius, logoPath);
+                 await IsGenerateAsync(data, code, back, marginColor, gradient, gradientStartColor, gradientEndColor, type, marginProportion, error, cornerRadius, logoPath);
              }
          }, true, "");
 
@@ -1535,7 +1534,7 @@ public partial class MainPage : ContentPage
          {
 
              // Initial value only. It is always replaced or the method returns before use.
-             var selectedItem1 = "White";
+             var selectedKey = "White";
              if (App.AppLanguage == "fr")
              {
                  // A default pair with a null Key means no translation matched. Matching is
@@ -1543,7 +1542,7 @@ public partial class MainPage : ContentPage
                  var selectedKeyValuePair = App.ColorTranslations.FirstOrDefault(x => string.Equals(x.Value.Trim(), selectedItem.Trim(), StringComparison.CurrentCultureIgnoreCase));
                  if (!string.IsNullOrEmpty(selectedKeyValuePair.Key))
                  {
-                     selectedItem1 = selectedKeyValuePair.Key;
+                     selectedKey = selectedKeyValuePair.Key;
                  }
                  else
                  {
@@ -1553,16 +1552,16 @@ public partial class MainPage : ContentPage
              }
              else
              {
-                 selectedItem1 = selectedItem.Trim();
+                 selectedKey = selectedItem.Trim();
              }
              // Update UI and variables
              ((Entry)FindByName("backgroundEntry")).Text = selectedItem;
              // Set before the lookups below, which read backgroundColorName rather than the
              // local value.
-             backgroundColorName = selectedItem1;
+             backgroundColorName = selectedKey;
 
              // Calculate colors
-             SKColor code, back, fadeStart, fadeColorDatas, fadeMargin;
+             SKColor code, back, gradientEndColor, marginColor, gradientStartColor;
              bool gradient;
              GradientType type;
 
@@ -1575,9 +1574,9 @@ public partial class MainPage : ContentPage
                  // Code colors for the gradient
                  code = colorMap.ContainsKey(foregroundColorName) ? colorMap[foregroundColorName] : SKColors.Black;
                  back = colorMap.ContainsKey(backgroundColorName) ? colorMap[backgroundColorName] : SKColors.White;
-                 fadeColorDatas = SKColors.Transparent;
-                 fadeMargin = colorMap.ContainsKey(marginColorName) ? colorMap[marginColorName] : SKColors.White;
-                 fadeStart = colorMap.ContainsKey(marginColorName_2) ? colorMap[marginColorName_2] : SKColors.White;
+                 marginColor = SKColors.Transparent;
+                 gradientStartColor = colorMap.ContainsKey(marginColorName) ? colorMap[marginColorName] : SKColors.White;
+                 gradientEndColor = colorMap.ContainsKey(marginColorName_2) ? colorMap[marginColorName_2] : SKColors.White;
 
                  // Determine gradient type
                  if (!string.IsNullOrEmpty(marginOptionLabel.Text))
@@ -1612,9 +1611,9 @@ public partial class MainPage : ContentPage
                  // Solid colors when gradient is disabled
                  code = colorMap.ContainsKey(foregroundColorName) ? colorMap[foregroundColorName] : SKColors.Black;
                  back = colorMap.ContainsKey(backgroundColorName) ? colorMap[backgroundColorName] : SKColors.White;
-                 fadeColorDatas = colorMap.ContainsKey(marginColorName) ? colorMap[marginColorName] : SKColors.White;
-                 fadeStart = SKColors.Transparent;
-                 fadeMargin = SKColors.Transparent;
+                 marginColor = colorMap.ContainsKey(marginColorName) ? colorMap[marginColorName] : SKColors.White;
+                 gradientEndColor = SKColors.Transparent;
+                 gradientStartColor = SKColors.Transparent;
                  type = GradientType.None;
              }
 
@@ -1672,8 +1671,7 @@ public partial class MainPage : ContentPage
              double marginProportion = marginProportions / 200;
 
              // Calculate corner radius
-             float.TryParse(cornerValueLabel.Text, out float cornerRadiuss);
-             float cornerRadius = cornerRadiuss;
+             float.TryParse(cornerValueLabel.Text, out float cornerRadius);
 
              // Process error correction level
              ZXing.QrCode.Internal.ErrorCorrectionLevel error;
@@ -1716,7 +1714,7 @@ public partial class MainPage : ContentPage
                      _isSaved = false;
                  }
 
-                 await IsGenerateAsync(data, code, back, fadeColorDatas, gradient, fadeMargin, fadeStart, type, marginProportion, error, cornerRadius, logoPath);
+                 await IsGenerateAsync(data, code, back, marginColor, gradient, gradientStartColor, gradientEndColor, type, marginProportion, error, cornerRadius, logoPath);
              }
          }, true, "");
 
@@ -2178,7 +2176,7 @@ public partial class MainPage : ContentPage
         current_content = data;
 
         // Color names (English keys) that are looked up in colorMap.
-        string marginName10Dot, marginName20Dot, marginNameDot, marginName, marginName_2;
+        string foregroundName, backgroundName, marginLookupName, marginName, marginName_2;
         
         // Checks if user has switched his mobile phone language settings to French ("fr").
         if (App.AppLanguage == "fr")
@@ -2205,7 +2203,7 @@ public partial class MainPage : ContentPage
             {
                 // The Key of the KeyValuePair is the English color name (for example Key "Black" and value "Noir"),
                 // which allows the application to detect the color chosen by the user, either in English or French.
-                marginName10Dot = colorForeground.Key;
+                foregroundName = colorForeground.Key;
             }
             else
             {
@@ -2216,7 +2214,7 @@ public partial class MainPage : ContentPage
             
             if (!string.IsNullOrEmpty(colorBackground.Key))
             {
-                marginName20Dot = colorBackground.Key;
+                backgroundName = colorBackground.Key;
             }
             else
             {
@@ -2225,14 +2223,14 @@ public partial class MainPage : ContentPage
             
             if (!string.IsNullOrEmpty(marginColor.Key))
             {
-                marginNameDot = marginColor.Key;
+                marginLookupName = marginColor.Key;
             }
             else
             {
                 return;
             }
             
-            // Repeats the marginColor check because marginNameDot and marginName both come
+            // Repeats the marginColor check because marginLookupName and marginName both come
             // from the same margin entry.
             if (!string.IsNullOrEmpty(marginColor.Key))
             {
@@ -2257,13 +2255,13 @@ public partial class MainPage : ContentPage
             // Variables if "AppLanguage" is in English.
 
             // These variables store the names of the colors chosen by the user, which are already in English.
-            marginName10Dot = foregroundEntry.Text?.Trim() ?? "Black";
+            foregroundName = foregroundEntry.Text?.Trim() ?? "Black";
             // The English names are passed as written; a name missing from colorMap later
             // falls back to a default colour.
-            marginName20Dot = backgroundEntry.Text?.Trim() ?? "White";
-            marginNameDot = marginColorEntry.Text?.Trim() ?? "White";
-            // marginName and marginNameDot both come from marginColorEntry; marginName is used
-            // for the key check and marginNameDot for the lookup.
+            backgroundName = backgroundEntry.Text?.Trim() ?? "White";
+            marginLookupName = marginColorEntry.Text?.Trim() ?? "White";
+            // marginName and marginLookupName both come from marginColorEntry; marginName is used
+            // for the key check and marginLookupName for the lookup.
             marginName = marginColorEntry.Text?.Trim() ?? "White";
             marginName_2 = marginColorEntry_2.Text?.Trim() ?? "White";
         }
@@ -2285,14 +2283,14 @@ public partial class MainPage : ContentPage
         if (isChecked)
         {
             // If a name is not a key of the hash table, the default color is used instead.
-            colorForegroundInHashTable = colorMap.ContainsKey(marginName10Dot) ? colorMap[marginName10Dot] : SKColors.Black;
-            colorBackgroundInHashTable = colorMap.ContainsKey(marginName20Dot) ? colorMap[marginName20Dot] : SKColors.White;
+            colorForegroundInHashTable = colorMap.ContainsKey(foregroundName) ? colorMap[foregroundName] : SKColors.Black;
+            colorBackgroundInHashTable = colorMap.ContainsKey(backgroundName) ? colorMap[backgroundName] : SKColors.White;
             // With a gradient the margin paints its two gradient colours, so the solid margin
             // colour is left transparent.
             colorMarginInHashTable = SKColors.Transparent;
             // The first gradient colour is the first margin colour; when marginName is not a
             // colorMap key, white is used instead.
-            gradientColor1 = colorMap.ContainsKey(marginName) ? colorMap[marginNameDot] : SKColors.White;
+            gradientColor1 = colorMap.ContainsKey(marginName) ? colorMap[marginLookupName] : SKColors.White;
             // Uses the same name-presence rule as the margin lookup: when marginName_2 is not
             // a colorMap key, the second gradient colour falls back to white.
             gradientColor2 = colorMap.ContainsKey(marginName_2) ? colorMap[marginName_2] : SKColors.White;
@@ -2337,9 +2335,9 @@ public partial class MainPage : ContentPage
         else
         {
             // Without gradient, the margin gets a single solid color and the gradient colors are transparent.
-            colorForegroundInHashTable = colorMap.ContainsKey(marginName10Dot) ? colorMap[marginName10Dot] : SKColors.Black;
-            colorBackgroundInHashTable  = colorMap.ContainsKey(marginName20Dot)  ? colorMap[marginName20Dot]  : SKColors.White;
-            colorMarginInHashTable = colorMap.ContainsKey(marginNameDot)   ? colorMap[marginNameDot]  : SKColors.White;
+            colorForegroundInHashTable = colorMap.ContainsKey(foregroundName) ? colorMap[foregroundName] : SKColors.Black;
+            colorBackgroundInHashTable  = colorMap.ContainsKey(backgroundName)  ? colorMap[backgroundName]  : SKColors.White;
+            colorMarginInHashTable = colorMap.ContainsKey(marginLookupName)   ? colorMap[marginLookupName]  : SKColors.White;
             gradientColor1 = SKColors.Transparent;
             gradientColor2 = SKColors.Transparent;
             
@@ -2356,10 +2354,8 @@ public partial class MainPage : ContentPage
         
         // Variables that handle the data received by the corner radius slider.
         
-        float.TryParse(cornerValueLabel.Text, out var cornerFloat);
-        
         // The corner radius returned by the slider.
-        float cornerRadius = cornerFloat;
+        float.TryParse(cornerValueLabel.Text, out float cornerRadius);
         
         // Saving a variable for the error correction level that sends the correct enum into the
         // next method following the required format.
@@ -2388,9 +2384,6 @@ public partial class MainPage : ContentPage
             return;
         }
         
-        // Saving a variable for the logo path. 
-        var foreground = logoPath;
-        
         // Stored before the generation check so the latest slider margin is kept even when
         // this pass does not call IsGenerateAsync.
         current_marginFactor = marginFactor;
@@ -2412,7 +2405,7 @@ public partial class MainPage : ContentPage
             // Runs only when the content and correction level match current_content and
             // current_correctionLevel; otherwise the request ends here without drawing.
             await IsGenerateAsync(data, colorForegroundInHashTable, colorBackgroundInHashTable, colorMarginInHashTable,
-                isChecked, gradientColor1, gradientColor2, gradientType, marginFactor, errorCorrectionLevel, cornerRadius, foreground);
+                isChecked, gradientColor1, gradientColor2, gradientType, marginFactor, errorCorrectionLevel, cornerRadius, logoPath);
         }
     }
     
@@ -3239,7 +3232,7 @@ public partial class MainPage : ContentPage
             await UpdateUsedGenTokensInDatabase();                        
         }
 
-        return await Task.FromResult(true);
+        return true;
     }
 
     public async Task<bool> OnQRCodeGenerated()
@@ -3338,7 +3331,7 @@ public partial class MainPage : ContentPage
         }
     }
 
-    private async Task<bool> UpdatePendingEmailV1Async(string pendingEmail)
+    private async Task<bool> UpdatePendingEmailOnceAsync(string pendingEmail)
     {
         try
         {
@@ -3394,7 +3387,7 @@ public partial class MainPage : ContentPage
         }
     }
 
-    private async Task<bool> UpdatePendingSubscriptionV1Async(DateTime pendingTransactionDate)
+    private async Task<bool> UpdatePendingSubscriptionOnceAsync(DateTime pendingTransactionDate)
     {
         try
         {
@@ -3423,7 +3416,7 @@ public partial class MainPage : ContentPage
         }
     }
 
-    private async Task<bool> UpdatePendingUsedGenTokensV1Async(int pendingUsedGenTokens)
+    private async Task<bool> UpdatePendingUsedGenTokensOnceAsync(int pendingUsedGenTokens)
     {
         try
         {
@@ -3451,7 +3444,7 @@ public partial class MainPage : ContentPage
         }
     }
 
-    private async Task<bool> UpdatePendingSaveTokensV1Async(int pendingSaveTokens)
+    private async Task<bool> UpdatePendingSaveTokensOnceAsync(int pendingSaveTokens)
     {
         try
         {
@@ -3523,10 +3516,10 @@ public partial class MainPage : ContentPage
     // THis deletes the record's row , then replace it by a new EMPTY record
     async Task DeletePendingRecord()
     {
-        var user = await _dbService.GetPendingTransactionsAsync(id);
+        var pending = await _dbService.GetPendingTransactionsAsync(id);
 
-        if (user != null)
-            await _dbService.Delete(user);
+        if (pending != null)
+            await _dbService.Delete(pending);
         
         await _dbService.Create(new PendingTransactions { id = id });
     }
@@ -3572,12 +3565,9 @@ public partial class MainPage : ContentPage
         int qrImageWidth = pixelData.Width;
         int qrImageHeight = pixelData.Height;
 
-        // Determine the upscaling factor
-        int UPSCALE_FACTOR = upscaleFactor;
-
         // Upscale the matrix dimensions
-        int upscaledWidth = qrImageWidth * UPSCALE_FACTOR;
-        int upscaledHeight = qrImageHeight * UPSCALE_FACTOR;
+        int upscaledWidth = qrImageWidth * upscaleFactor;
+        int upscaledHeight = qrImageHeight * upscaleFactor;
 
         // Calculate the margin width and height as a percentage of the upscaled QR code
         int marginWidth = (int)(upscaledWidth * marginFactor);
@@ -3654,10 +3644,10 @@ public partial class MainPage : ContentPage
                 var color = isForeground ? foregroundColor : backgroundColor;
 
                 // Calculate module position
-                float left = marginWidth + col * UPSCALE_FACTOR;
-                float top = marginHeight + row * UPSCALE_FACTOR;
-                float right = left + UPSCALE_FACTOR;
-                float bottom = top + UPSCALE_FACTOR;
+                float left = marginWidth + col * upscaleFactor;
+                float top = marginHeight + row * upscaleFactor;
+                float right = left + upscaleFactor;
+                float bottom = top + upscaleFactor;
 
                 // Set paint color for the module
                 paint.Color = color;
