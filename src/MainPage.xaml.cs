@@ -782,9 +782,9 @@ public partial class MainPage : ContentPage
     {
         if (genTokenLabel.IsVisible && saveTokenLabel.IsVisible)
         {
-            var token = OnQRCodeGenerated().Result;
+            var canGenerate = OnQRCodeGenerated().Result;
 
-            if (token == true)
+            if (canGenerate == true)
             {
                 if (_isConnected)
                 {
@@ -3022,9 +3022,9 @@ public partial class MainPage : ContentPage
 
     void cornerSlider_ValueChanged(object sender, ValueChangedEventArgs e)
     {
-        var horizontalOffset1 = 30; // Left label translation
+        var horizontalOffset = 30; // Left label translation
 
-        var maxTranslation = cornerSlider.Width - horizontalOffset1;
+        var maxTranslation = cornerSlider.Width - horizontalOffset;
 
         var normalized = e.NewValue / cornerSlider.Maximum;
         // Calculate translation based on slider value
